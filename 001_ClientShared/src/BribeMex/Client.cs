@@ -39,7 +39,7 @@ namespace BribeMex {
 		public Client() {
 		}
 
-		public T Request<T>(string method, string path, dynamic data) {
+		public T Request<T>(string method, string path, dynamic data = null) {
 			var failedAttempts = 0;
 			Random random = new Random();
 			API.Exception error = null;
@@ -59,7 +59,7 @@ namespace BribeMex {
 				}
 				if (data != null) {
 					using (var streamWriter = new StreamWriter(httpWebRequest.GetRequestStream())) {
-						streamWriter.Write(Json.Encode(typeof(Json), data));
+						streamWriter.Write(Json.Encode((object)data));
 					}
 				}
 

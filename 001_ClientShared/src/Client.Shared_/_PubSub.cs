@@ -7,14 +7,6 @@ using System.Collections.Generic;
 
 namespace BribeMex 
 {
-    public class JsonWarning 
-    {
-        public string Message;
-        public Object Object;
-        public string Property;
-        public string JSON;
-        public int Pos;
-    }
     public class EventDataRoot
     {
         public string path;

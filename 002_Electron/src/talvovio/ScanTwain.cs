@@ -250,7 +250,7 @@ namespace BribeMex
         var pickFromRefValue = Options.HasFlag(OptionsEnum.PickFromRefValue) && refValue != null;
         ParseObject((p, d) =>
         {
-          var key = t.GetGenericArguments()[0] == typeof(string) ? p : (t.GetGenericArguments()[0] == typeof(int) ? (object)int.Parse(p) : (t.GetGenericArguments()[0] == typeof(DateTime) ? (object)DateTime.Parse(p) : Enum.Parse(t.GetGenericArguments()[0], p)));
+          var key = t.GetGenericArguments()[0] == typeof(string) ? p : (t.GetGenericArguments()[0] == typeof(int) ? (object)int.Parse(p) : t.GetGenericArguments()[0] == typeof(long) ? (object)long.Parse(p) : (t.GetGenericArguments()[0] == typeof(DateTime) ? (object)DateTime.Parse(p) : Enum.Parse(t.GetGenericArguments()[0], p)));
           if (!pickFromRefValue && dict.Contains(key)) Fail("Object already contains key \"" + key + "\"");
           var val = ParseValue(t.GetGenericArguments()[1]);
           if (pickFromRefValue)
