@@ -72,7 +72,7 @@ namespace BribeMex {
 								return default(T);
 							}
 							var obj = result.Length > 0 ? Json.Decode<T>(result) : Activator.CreateInstance(typeof(T));
-							if (obj.GetType() == typeof(T)) {
+							if (obj is API.Base) {
 								API.Base b = (API.Base)(object)(T)obj;
 								b.SetStatusCode(((HttpWebResponse)httpResponse).StatusCode);
 								b.SetClient(this);

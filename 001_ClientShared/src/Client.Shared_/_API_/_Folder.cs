@@ -6,6 +6,6 @@ namespace BribeMex.API
     {
         public string name;
         public long parent;
-        public List<Folder> path;
+        public System.Collections.Generic.List<Folder> path;
     }
 }

@@ -5,7 +5,7 @@ namespace BribeMex.API
     public class Org : Resource
     {
         public string name;
-        public List<string> domain;
+        public System.Collections.Generic.List<string> domain;
         public string allowedip;
         public bool active;
         public long reseller;

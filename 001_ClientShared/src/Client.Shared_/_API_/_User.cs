@@ -8,14 +8,14 @@ namespace BribeMex.API
         public string name;
         public string email;
         public string password;
-        public List<long> role;
+        public System.Collections.Generic.List<long> role;
         public bool active;
         public long reseller;
         public string totp;
         public string allowedip;
         public bool twostep_active;
         public bool proxy;
-        public List<API.Permission> permissions;
+        public System.Collections.Generic.List<API.Permission> permissions;
         public API.Org org;
     }
 }
