@@ -65,7 +65,7 @@ namespace Scan
 			try
 			{
 				AppDomain.CurrentDomain.AssemblyResolve += LoadFromSameFolder;
-				Directory.SetCurrentDirectory(Path.GetDirectoryName(Util.ExePath));
+				Directory.SetCurrentDirectory(Path.GetDirectoryName(Tools.Common.Util.ExePath));
 				if (Directory.Exists(Scanning.CmdDir))
 				{
 					foreach (string s in Directory.GetDirectories(Scanning.CmdDir))

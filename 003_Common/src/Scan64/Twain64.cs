@@ -9,6 +9,7 @@ using System.Reflection;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using BribeMex;
+using Util = Tools.Common.Util;
 
 namespace NTwain64
 {

@@ -1,6 +1,5 @@
 using Aspose.BarCode.BarCodeRecognition;
 using BribeMex;
-using BribeMex.API;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
