@@ -127,6 +127,14 @@ namespace Agent
             DebugMenu.Click += Debug_Click;
             AgentMenu.Items.Add(DebugMenu);
 
+            DashboardMenuItem = new ToolStripMenuItem() { Text = "Dashboard", Visible = false };
+            DashboardMenuItem.Click += OpenDashboard_Click;
+            AgentMenu.Items.Add(DashboardMenuItem);
+
+            CreateSessionMenuItem = new ToolStripMenuItem() { Text = "Create Session", Visible = false };
+            CreateSessionMenuItem.Click += CreateSession_Click;
+            AgentMenu.Items.Add(CreateSessionMenuItem);
+
             var sp = new ToolStripSeparator();
             AgentMenu.Items.Add(sp);
                          

@@ -1,4 +1,5 @@
 using BribeMex;
+using API = BribeMex.API;
 using System;
 using System.Collections.Generic;
 using System.IO;

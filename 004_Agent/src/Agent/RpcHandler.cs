@@ -13,7 +13,6 @@ using ImageFormat = System.Drawing.Imaging.ImageFormat;
 using CefSharp;
 
 using BribeMex;
-using BribeMex.API;
 
 namespace Agent {
     class RpcHandler {
@@ -132,6 +131,7 @@ namespace Agent {
                 var client = Util.ClientFromSession(session);
                 var user = client.CurrentUser();
                 Program.Ctrl.SetLogged(user.name, user.email);
+                Program.Ctrl.SetDashboardMenuVisible(true);
                 Program.Session = session;
                 Program.Client = client;
                 if (Program.InTS) {
@@ -199,7 +199,7 @@ namespace Agent {
                     foreach (var dir in Directory.GetDirectories(path)) {
                         try {
                             // do not list, error if no access
-                            Directory.GetAccessControl(dir);
+                            Directory.EnumerateFileSystemEntries(dir).Any(); // GetAccessControl: Windows only
                             result.Add(new Dictionary<string, string> { { "name", Path.GetFileName(dir) }, { "path", dir }, { "type", "folder" } });
                         } catch (System.Exception) { }
                     }

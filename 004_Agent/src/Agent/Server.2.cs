@@ -53,6 +53,9 @@ namespace Agent
 
             UploadThread = new Thread(RunUploadWorker);
             UploadThread.Start();
+            RunCommandListener();
+            if (Program.InTS)
+                new Thread(RunPublishListener).Start();
             var session = Util.GetSessionConfig();
             if (session != null)
             {
@@ -524,11 +527,11 @@ namespace Agent
                                 {
                                     var responseString = Json.Encode(resp);
                                     byte[] buffer = Encoding.UTF8.GetBytes(responseString);
+                                    response.StatusCode = 200;
                                     response.ContentType = "application/json";
                                     response.ContentLength64 = buffer.Length;
                                     response.AddHeader("Date", DateTime.Now.ToString("r"));
                                     response.OutputStream.Write(buffer, 0, buffer.Length);
-                                    response.StatusCode = 200;
                                     response.OutputStream.Flush();
                                 }
                                 else
@@ -582,11 +585,11 @@ namespace Agent
                             Enqueue(uploadFile);
 
                             byte[] buffer = Encoding.ASCII.GetBytes(uploadFile.BroadcastId);
+                            response.StatusCode = 200;
                             response.ContentType = "text/plain";
                             response.ContentLength64 = buffer.Length;
                             response.AddHeader("Date", DateTime.Now.ToString("r"));
                             response.OutputStream.Write(buffer, 0, buffer.Length);
-                            response.StatusCode = 200;
                             response.OutputStream.Flush();
                         }
                         catch (Exception ex)
@@ -603,13 +606,12 @@ namespace Agent
                     try
                     {
                         byte[] buffer = File.ReadAllBytes(Path.Combine(ScanCachePath, url));
+                        response.StatusCode = 200;
 
                         response.ContentType = mimeTypeMappings.TryGetValue(Path.GetExtension(url), out string mimeType) ? mimeType : "application/octet-stream";
                         response.ContentLength64 = buffer.Length;
                         response.AddHeader("Cache-Control", "max-age=86400");
                         response.OutputStream.Write(buffer, 0, buffer.Length);
-
-                        response.StatusCode = 200;
                     }
                     catch (Exception ex)
                     {

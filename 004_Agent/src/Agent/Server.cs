@@ -1,5 +1,4 @@
 using BribeMex;
-using BribeMex.Scan;
 using System;
 using System.Security.AccessControl;
 using System.Security.Principal;

@@ -17,7 +17,9 @@ using System.Windows.Forms;
 using Agent.Properties;
 
 using BribeMex;
-using BribeMex.API;
+using DocType = BribeMex.API.DocType;
+using ListRequest = BribeMex.API.ListRequest;
+using Value = BribeMex.API.Value;
 
 using Tools.Common;
 
@@ -197,7 +199,7 @@ namespace Agent
 		{
 			if (AppDomain.CurrentDomain.ActivationContext == null) return null;
 			XDocument doc;
-			using (MemoryStream stream = new MemoryStream(AppDomain.CurrentDomain.ActivationContext.DeploymentManifestBytes))
+			using (MemoryStream stream = new MemoryStream(DeploymentManifestBytes()))
 			using (XmlTextReader reader = new XmlTextReader(stream))
 			{
 				doc = XDocument.Load(reader);
@@ -206,6 +208,13 @@ namespace Agent
 			XAttribute publisherAttr = doc.Root.Elements().Where(e => e.Name.LocalName == "description").First()
 				.Attributes().Where(a => a.Name.LocalName == "publisher").First();
 			return publisherAttr.Value;
+		}
+
+
+		// Apart from GetPublisher, so that a runtime without ClickOnce (Mono) can still compile GetPublisher.
+		static byte[] DeploymentManifestBytes()
+		{
+			return AppDomain.CurrentDomain.ActivationContext.DeploymentManifestBytes;
 		}
 
 
