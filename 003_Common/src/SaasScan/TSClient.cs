@@ -247,7 +247,7 @@ namespace Scan
 					{
 						var url = "https://api.bribemex.com";
 						url = OpenWebUrl.Build((object[])req.args, url);
-						Process.Start(url);
+						Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", "\"" + url + "\"") : new ProcessStartInfo(url));
 						StartWebScanAgent();
 						writeResponse("OK");
 					}
@@ -307,7 +307,7 @@ namespace Scan
 				catch (Error ex)
 				{
 					if (!String.IsNullOrEmpty(pubDir))
-						writeResponse(ex);
+						writeResponse(new { ex.Msg });
 					else
 						Log(ex);
 				}
