@@ -371,9 +371,10 @@ IF ERRORLEVEL 1 (
 
 		public static void OpenWeb()
 		{
-			Process.Start(Program.Session != null
+			var url = Program.Session != null
 				? Program.Session.BaseUrl
-				: Settings.Default.TELVEROHost);
+				: Settings.Default.TELVEROHost;
+			Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", "\"" + url + "\"") : new ProcessStartInfo(url));
 		}
 
 		public static void InstallStartUp()

@@ -458,7 +458,7 @@ namespace Tools.Common
             {
                 try
                 {
-                    var barCodeResult = Barcode.DecodeBarcode(bmp, barcodeTypes, options.ScanOption.MaxWidth);
+                    var barCodeResult = Barcode.DecodeBarcode(bmp, barcodeTypes, options.ScanOption?.MaxWidth);
                     elapsed("DecodeBarcode");
                     if (barCodeResult != null && barCodeResult.Length > 0)
                     {
