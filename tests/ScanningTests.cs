@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using NTwainCommon;
 using Tools.Common;
 using Xunit;
 using ZXing;
@@ -70,7 +69,7 @@ namespace Tests
         }
 
         static ScanOptions Options(bool ocr, string mode = null) =>
-            new ScanOptions { Barcodes = new List<string> { "Code128", "QR" }, WithOCR = ocr, Mode = mode, ScanOption = new NTwainOption() };
+            new ScanOptions { Barcodes = new List<string> { "Code128", "QR" }, WithOCR = ocr, Mode = mode }; // no ScanOption, as RpcHandler.Scan builds them
 
         [Fact]
         public void FeederScanGivesPagesInOrderWithTextAndBarcodes()
