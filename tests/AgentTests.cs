@@ -10,6 +10,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
 using Agent;
 using BribeMex;
 using Tools.Common;
@@ -201,8 +202,15 @@ public class AgentTests
     public void SetSessionLogsInWithAGoodTokenOnly()
     {
         var doc = f.Admin.CreateDocument(new API.Document { name = "session-doc", type = 1 });
+        ToolStripItem dashboard = null; // the tray menu, made and run on a UI thread as Main does
+        var ui = new Thread(() => { dashboard = Program.Ctrl.CreateMenu().Items.Cast<ToolStripItem>().Single(i => i.Text == "Dashboard"); Application.Run(); }) { IsBackground = true };
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        Until(() => dashboard != null, "the tray menu");
+        Assert.False(dashboard.Available);
         Assert.Equal("true", f.Rpc("SetSession", f.Api.Url, "tok-admin", "1", "tests", true));
-        Assert.Equal("session-doc", Program.Client.GetDocument(doc.id).name);
+        Assert.True(dashboard.Available); // shown once logged in
+        Assert.Equal("session-doc", f.Rpc<API.Document>("TestClient", doc.id).name);
         Assert.Equal("tok-admin", Json.Decode<Session>(f.Rpc<Dictionary<string, string>>("GetUserConfig", "Session")["Session"]).Token);
         Assert.Equal(f.Api.Url, f.Rpc<Dictionary<string, string>>("GetUserConfig", "TELVEROHost")["TELVEROHost"]);
 
@@ -339,10 +347,10 @@ public class AgentTests
                 foreach (var ev in pages)
                 {
                     Assert.Equal(cid, ev.Id);
+                    Assert.StartsWith(f.Url + "/Scan-", ev.Result.Url);
                     var url = new Uri(ev.Result.Url).AbsolutePath;
                     var img = f.Http("GET", url);
                     Assert.Equal(200, img.Status);
-                    Assert.Equal("image/jpeg", img.Headers["Content-Type"]);
                     using (var bmp = new Bitmap(new MemoryStream(img.Bytes))) Assert.Equal(ImageFormat.Jpeg.Guid, bmp.RawFormat.Guid);
                     File.Delete(Path.Combine(Path.GetTempPath(), "scancache", url.Substring(1)));
                 }

@@ -123,7 +123,7 @@ namespace Agent {
                 }
                 session = new Session() {
                     BaseUrl = String.IsNullOrEmpty(baseUrl) ? "https://api.service.example" : baseUrl,
-                    LocalUrl = Program.Port > 0 ? "http://localhost:" + Program.Port : null,
+                    LocalUrl = Program.Port > 0 ? "http://127.0.0.1:" + Program.Port : null,
                     Token = token,
                     OrgId = orgId,
                     UserAgent = userAgent
@@ -306,9 +306,9 @@ namespace Agent {
         }
         #endregion
 
-        public BribeMex.API.Document TestClient(long docId) {
+        public BribeMex.API.Document TestClient(decimal docId) {
             var client = new BribeMex.Client(Program.Session.BaseUrl, Convert.ToInt64(Program.Session.OrgId), Program.Session.Token);
-            return client.GetDocument(docId);
+            return client.GetDocument((long)docId);
 
         }
     }

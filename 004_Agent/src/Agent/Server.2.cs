@@ -105,7 +105,10 @@ namespace Agent
 
         public void Publish(Response resp)
         {
-            foreach (KeyValuePair<string, ManualResetEvent> entry in Subscribers)
+            KeyValuePair<string, ManualResetEvent>[] subscribers;
+            lock (Subscribers)
+                subscribers = Subscribers.ToArray();
+            foreach (KeyValuePair<string, ManualResetEvent> entry in subscribers)
             {
                 var cid = entry.Key;
                 lock (PublishData) {
