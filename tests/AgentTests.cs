@@ -39,7 +39,7 @@ public class AgentFixture : IDisposable
         Environment.CurrentDirectory = bin; // as Main does
         Tools.Common.Util.LogPath = Path.Combine(bin, "agent-tests.log");
         for (int i = 0; i < Keys.Length; i++) { saved[i] = Settings.Default[Keys[i]]; Settings.Default[Keys[i]] = ""; }
-        Api = ApiServer.Server.Start(FreePort(), Path.Combine(bin, "data.json"));
+        Api = StartApi();
         Admin = new Client(Api.Url, 1, "tok-admin");
         Program.Port = FreePort();
         Url = "http://127.0.0.1:" + Program.Port;
@@ -62,12 +62,15 @@ public class AgentFixture : IDisposable
         Environment.SetEnvironmentVariable("PATH", path);
     }
 
-    static int FreePort()
+    public static int FreePort()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();
         try { return ((IPEndPoint)l.LocalEndpoint).Port; } finally { l.Stop(); }
     }
+
+    /// <summary>The document service stand-in on a free loopback port, with its data.json.</summary>
+    public static ApiServer.Server StartApi() => ApiServer.Server.Start(FreePort(), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json"));
 
     public static void Until(Func<bool> done, string what)
     {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using BribeMex;
@@ -20,20 +19,11 @@ namespace Tests
 
         public ApiServerClientTests()
         {
-            server = ApiServer.Server.Start(FreePort(), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json"));
+            server = AgentFixture.StartApi();
             client = new Client(server.Url, 1, "tok-admin");
         }
 
         public void Dispose() { server.Stop(); }
-
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            var port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
 
         static API.Exception Fails(Action call)
         {
@@ -172,7 +162,7 @@ namespace Tests
         [Fact]
         public void RequestRetriesOn500()
         {
-            var port = FreePort();
+            var port = AgentFixture.FreePort();
             var listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using BribeMex;
@@ -17,6 +16,7 @@ using UglyToad.PdfPig.Writer;
 using Xunit;
 using ZXing;
 using static Tests.ScanningDeviceTests;
+using static Tests.AgentFixture;
 
 namespace Tests
 {
@@ -110,13 +110,6 @@ namespace Tests
 
         class Event { public string topic; public Message message; }
         class Message { public string id, kind, file, data; public int seq; public bool stub; }
-
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            try { return ((IPEndPoint)l.LocalEndpoint).Port; } finally { l.Stop(); }
-        }
 
         static Publisher For(int port) => Publisher.For(new JsonRequest { id = "req-1", pub = new PubInfo { url = "http://127.0.0.1:" + port + "/pub/", jwt = "jwt-1", topic = "agent-7" } });
 

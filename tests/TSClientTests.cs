@@ -6,7 +6,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using BribeMex;
 using Scan;
@@ -38,11 +37,7 @@ namespace Tests
             Environment.SetEnvironmentVariable("WIA_FEEDER_DIR", Path.Combine(Dir, "feeder"));
             Scanning.CmdDir = Path.Combine(Dir, "cmd");
 
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            var port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            Server = ApiServer.Server.Start(port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json"));
+            Server = AgentFixture.StartApi();
             var topic = "dbt/" + Guid.NewGuid().ToString("N");
             Pub = Json.Decode<PubInfo>(Post("rpc/NewPublishToken", new { id = topic }));
             var url = Json.Decode<string>(Post("rpc/NewEventsURL", new { topics = new[] { topic } }));
