@@ -22,7 +22,7 @@ using Settings = Agent.Properties.Settings;
 namespace Tests;
 
 // Agent.exe's jobs through its own joins: Program.Server started once, as Main starts it, and called over HTTP as the web app
-// calls it, against the document service stand-in (stubs/ApiServer) and the WIA feeder stand-in (stubs/WIA.cs).
+// calls it, on its default port (BribeMex.Util calls it there), against the document service stand-in (stubs/ApiServer) and the WIA feeder stand-in (stubs/WIA.cs).
 public class AgentFixture : IDisposable
 {
     public readonly ApiServer.Server Api;
@@ -41,7 +41,6 @@ public class AgentFixture : IDisposable
         for (int i = 0; i < Keys.Length; i++) { saved[i] = Settings.Default[Keys[i]]; Settings.Default[Keys[i]] = ""; }
         Api = StartApi();
         Admin = new Client(Api.Url, 1, "tok-admin");
-        Program.Port = FreePort();
         Url = "http://127.0.0.1:" + Program.Port;
         Importer.ResumeJobs();
         Agent.Util.UpdateWatcher();
@@ -223,6 +222,23 @@ public class AgentTests
     }
 
     [Fact]
+    public void ClientLibrarySetsTheSessionOfTheAgent()
+    {
+        var saved = Settings.Default["Session"];
+        Settings.Default["Session"] = ""; // SetAuthToken does not remember its session: a remembered one would stand
+        try
+        {
+            BribeMex.Util.SetAuthToken(f.Api.Url, "tok-reader", 1);
+            Assert.Equal("tok-reader", Program.Session.Token);
+        }
+        finally
+        {
+            Assert.Equal("true", f.Rpc("SetSession", f.Api.Url, "tok-admin", "1", "tests", false));
+            Settings.Default["Session"] = saved;
+        }
+    }
+
+    [Fact]
     public void UserConfigIsSavedAndRead()
     {
         Assert.Null(f.Rpc("SetUserConfig", "WatchConfig", "{\"setForm\":2}"));
@@ -295,7 +311,7 @@ public class AgentTests
         var dir = TempDir();
         Directory.CreateDirectory(Path.Combine(dir, "Sub"));
         f.Rpc("SetUserConfig", "Config", Json.Encode(new Config { WatchConfigs = new List<WatchConfig> { new WatchConfig {
-            path = dir, setForm = 1, setStore = 2, syncDir = true, createShortcut = true, deleteOnSync = true } } }));
+            path = dir, setForm = 1, setStore = 2, syncDir = true, createShortcut = true, deleteOnSync = true, openOnSync = true } } }));
         try
         {
             File.WriteAllText(Path.Combine(dir, "top.txt"), "top file");
@@ -313,6 +329,7 @@ public class AgentTests
             Until(() => File.Exists(Path.Combine(dir, "top.url")) && File.Exists(Path.Combine(dir, "Sub", "inner.url")), "the shortcuts are written");
             Assert.Contains("URL=" + f.Api.Url + "/documents?doc=" + top.id + "\r\n", File.ReadAllText(Path.Combine(dir, "top.url")));
             Assert.False(File.Exists(Path.Combine(dir, "top.txt")));
+            Until(() => File.ReadAllText(Path.Combine(Path.GetTempPath(), "stand-ins.log")).Contains("xdg-open " + f.Api.Url + "/documents?doc=" + top.id + "\n"), "the document is opened"); // stubs/xdg-open
 
             Until(() => File.Exists(Path.Combine(dir, "broken.url")), "the error shortcut is written");
             Assert.Contains("URL=" + f.Api.Url + "/error?msg=", File.ReadAllText(Path.Combine(dir, "broken.url")));

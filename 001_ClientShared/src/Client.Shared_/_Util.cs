@@ -230,7 +230,7 @@ namespace BribeMex
             Process.Start(exePath, "--payload=\"" + req.ToPayloadString() + "\"");
         }
 
-        static string AgentUrl = "http://localhost:14588";
+        static string AgentUrl = "http://127.0.0.1:14588";
 
         public static void OpenWidget(string config, string title = null, double width = 1200, double height = 800, string widgetId = null)
         {

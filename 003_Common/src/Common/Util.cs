@@ -103,6 +103,12 @@ namespace Tools.Common
             }
         }
 
+        /// <summary>Opens a file or URL with the desktop's handler (Process.Start of a file or URL does not reach xdg-open under Mono).</summary>
+        public static void Open(string target)
+        {
+            Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", "\"" + target + "\"") : new ProcessStartInfo(target));
+        }
+
         /// <summary>Starts the local agent program beside this one unless it runs already.</summary>
         public static void StartWebScanAgent()
         {

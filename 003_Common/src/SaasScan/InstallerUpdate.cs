@@ -25,7 +25,8 @@ namespace Scan
         {
             try
             {
-                Process.GetProcessById(int.Parse(args[1])).WaitForExit();
+                var process = Process.GetProcessById(int.Parse(args[1]));
+                while (!process.HasExited) System.Threading.Thread.Sleep(200); // WaitForExit returns at once under Mono for a process that is not a child
             }
             catch (ArgumentException)
             {

@@ -247,7 +247,7 @@ namespace Scan
 					{
 						var url = "https://api.bribemex.com";
 						url = OpenWebUrl.Build((object[])req.args, url);
-						Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", "\"" + url + "\"") : new ProcessStartInfo(url));
+						Open(url);
 						StartWebScanAgent();
 						writeResponse("OK");
 					}

@@ -160,7 +160,7 @@ namespace Agent
                 return;
             }
 
-            Process.Start(log);
+            Tools.Common.Util.Open(log);
         }
 
         void OpenDashboard_Click(object sender, EventArgs e)

@@ -107,7 +107,7 @@ namespace Agent
             if (System.Deployment.Application.ApplicationDeployment.IsNetworkDeployed
                 && MessageBox.Show("AlviVio is now WebScanAgent. Do you want to download the new installer?", "Switch to WebScanAgent", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
             {
-                Process.Start(Tools.Common.Util.DownloadLink());
+                Tools.Common.Util.Open(Tools.Common.Util.DownloadLink());
             }
 
             var newVersion = Tools.Common.Util.CheckNewVersion(true);

@@ -374,7 +374,7 @@ IF ERRORLEVEL 1 (
 			var url = Program.Session != null
 				? Program.Session.BaseUrl
 				: Settings.Default.TELVEROHost;
-			Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", "\"" + url + "\"") : new ProcessStartInfo(url));
+			Tools.Common.Util.Open(url);
 		}
 
 		public static void InstallStartUp()
@@ -919,7 +919,7 @@ IF EXIST ""{appRefPath}"" (
 											}
 											if (watchConfig.openOnSync)
 											{
-												Process.Start(barcodeLink);
+												Tools.Common.Util.Open(barcodeLink);
 											}
 										}
 										catch (System.Exception e)
@@ -1033,7 +1033,7 @@ IF EXIST ""{appRefPath}"" (
 
 						if (watchConfig.openOnSync)
 						{
-							Process.Start(link);
+							Tools.Common.Util.Open(link);
 						}
 					}
 					catch (System.Exception e)
