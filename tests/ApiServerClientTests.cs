@@ -160,6 +160,34 @@ namespace Tests
         }
 
         [Fact]
+        public void TelveroUploadsADocumentWithItsFieldsAndListsIt()
+        {
+            var dir = AgentFixture.TempDir();
+            var telvero = new ZalveTec.TELVERO
+            {
+                APIUrl = server.Url, Token = "tok-admin", OrgId = "1", StoreCode = "001", FormCode = "INV", Fields = "custId=2001|custName=Gamma Ltd",
+                ServerPath = Path.Combine(dir, "DBTServer.exe") // no Agent here: Init sets the session, then reports the start that failed
+            };
+            Assert.Contains("DBTServer.exe", telvero.Init());
+            telvero.Path = Path.Combine(dir, "INV-2001.pdf");
+            File.WriteAllBytes(telvero.Path, Encoding.ASCII.GetBytes("%PDF-1.4 << /Type /Page >>"));
+            Assert.Null(telvero.UploadDocument());
+            Assert.False(File.Exists(telvero.Path)); // deleted: DoNotDelete is off
+
+            var listed = Json.Decode<List<Dictionary<string, string>>>(telvero.GetDocuments()).Single();
+            Assert.Equal("2001 Gamma Ltd INV-2001.pdf 001 INV", string.Join(" ", new[] { "custid", "custname", "docname", "storecode", "formcode" }.Select(k => listed[k])));
+            Assert.Equal("INV-2001.pdf", client.GetDocument(long.Parse(listed["docid"])).GetPages().files.Values.Single().name);
+
+            File.WriteAllBytes(telvero.Path, new byte[] { 1 });
+            telvero.Fields = null;
+            Assert.Contains("Need Fields", telvero.UploadDocument());
+            telvero.Path = Path.Combine(dir, "none.pdf");
+            Assert.Equal("File not found: \"" + telvero.Path + "\"", telvero.UploadDocument());
+            Assert.Single(client.GetDocuments().result);
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
         public void RequestRetriesOn500()
         {
             var port = AgentFixture.FreePort();

@@ -1,6 +1,7 @@
 // Example: a program that files documents through the BribeMex client library.
 // Start the document service stand-in first (mono stubs/ApiServer/bin/Debug/net48/ApiServer.exe 8800), then
-//   mono examples/ClientExample/bin/Debug/net48/ClientExample.exe http://127.0.0.1:8800 tok-admin
+//   xvfb-run -a mono examples/ClientExample/bin/Debug/net48/ClientExample.exe http://127.0.0.1:8800 tok-admin
+// (TELVERO.Init starts the Agent, a WinForms program, as agent/DBTServer.exe beside BribeMex.dll.)
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -88,12 +89,9 @@ namespace ClientExample {
 				Directory.CreateDirectory(dir);
 				var telvero = new TELVERO {
 					APIUrl = url, Token = token, OrgId = "1", StoreCode = "001", FormCode = "INV",
-					Fields = "custId=1002|custName=Beta Ltd", AsyncUpload = false, DoNotDelete = false,
-					// TELVERO hands Token/APIUrl/OrgId to its client only in Init, which then starts the Agent
-					// (ServerPath). Pointing ServerPath at no file keeps the Agent out: Init just reports that.
-					ServerPath = Path.Combine(dir, "no-agent", "DBTServer.exe")
+					Fields = "custId=1002|custName=Beta Ltd", AsyncUpload = false, DoNotDelete = false
 				};
-				Show("Init (session only, no Agent)", FirstLine(telvero.Init()));
+				Show("Init (starts agent/DBTServer.exe with the session)", FirstLine(telvero.Init()));
 				Show("CurrentUser", telvero.CurrentUser());
 
 				telvero.Path = Path.Combine(dir, "INV-1002.pdf");
