@@ -79,10 +79,11 @@ public class AgentFixture : IDisposable
 
     static bool Try(Func<bool> f) { try { return f(); } catch (Exception) { return false; } }
 
-    public Answer Http(string method, string pathAndQuery, byte[] body = null, string type = null)
+    public Answer Http(string method, string pathAndQuery, byte[] body = null, string type = null, string origin = null)
     {
         var req = (HttpWebRequest)WebRequest.Create(Url + pathAndQuery);
         req.Method = method;
+        if (origin != null) req.Headers["Origin"] = origin; // as a web page's call
         if (body != null)
         {
             req.ContentType = type;
@@ -99,7 +100,7 @@ public class AgentFixture : IDisposable
         }
     }
 
-    public Answer Post(JsonRequest req) => Http("POST", "/rpc", Encoding.UTF8.GetBytes(Json.Encode(req)), "application/json");
+    public Answer Post(JsonRequest req, string origin = null) => Http("POST", "/rpc", Encoding.UTF8.GetBytes(Json.Encode(req)), "application/json", origin);
 
     /// <summary>POST /rpc {id, method, args}: the JSON of the Result, null when answered 202.</summary>
     public string Rpc(string method, params object[] args)
@@ -130,6 +131,13 @@ public class Answer
 }
 
 public class Ev<T> { public string Id, Broadcast; public T Result; }
+
+/// <summary>A request body that comes in a few bytes a read.</summary>
+public class Trickle : MemoryStream
+{
+    public Trickle(byte[] bytes) : base(bytes) { }
+    public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 7));
+}
 
 /// <summary>A subscriber of /events?cid=: the data lines of the stream, read in the background.</summary>
 public class Sse : IDisposable
@@ -197,6 +205,20 @@ public class AgentTests
         Assert.Equal(new[] { "200", "*", "*", "true" }, new[] { "" + cors.Status, cors.Headers["Access-Control-Allow-Origin"],
             cors.Headers["Access-Control-Allow-Methods"], cors.Headers["Access-Control-Allow-Private-Network"] });
         Assert.Contains("Content-Type", cors.Headers["Access-Control-Allow-Headers"]);
+
+        // A web page calls from the web app's origin (the session's host) only; before one is known, only to log in.
+        var call = new JsonRequest { id = "o", method = "ListDir", args = new object[] { dir } };
+        Assert.Equal(403, f.Post(call, "http://other.example").Status);
+        var own = f.Post(call, f.Api.Url);
+        Assert.Equal("200 " + f.Api.Url, own.Status + " " + own.Headers["Access-Control-Allow-Origin"]);
+        var (session, host) = (Program.Session, Settings.Default.TELVEROHost);
+        (Program.Session, Settings.Default.TELVEROHost) = (null, "");
+        try
+        {
+            Assert.Equal(403, f.Post(call, "http://app.example").Status);
+            Assert.Equal(200, f.Post(new JsonRequest { id = "s", method = "SetSession", args = new object[] { f.Api.Url, "tok-admin", "1", "tests", false } }, "http://app.example").Status);
+        }
+        finally { (Program.Session, Settings.Default.TELVEROHost) = (session, host); }
         Directory.Delete(dir, true);
     }
 
@@ -256,8 +278,9 @@ public class AgentTests
         var cid = Guid.NewGuid().ToString("N");
         using (var sse = new Sse(f, cid))
         {
-            var body = Encoding.ASCII.GetBytes("--XyZ\r\nContent-Disposition: form-data; name=\"file\"; filename=\"scan.jpg\"\r\nContent-Type: image/jpeg\r\n\r\n")
-                .Concat(content).Concat(Encoding.ASCII.GetBytes("\r\n--XyZ--\r\n")).ToArray();
+            Func<byte[], byte[]> multipart = c => Encoding.ASCII.GetBytes("--XyZ\r\nContent-Disposition: form-data; name=\"file\"; filename=\"scan.jpg\"\r\nContent-Type: image/jpeg\r\n\r\n")
+                .Concat(c).Concat(Encoding.ASCII.GetBytes("\r\n--XyZ--\r\n")).ToArray();
+            var body = multipart(content);
             var a = f.Http("POST", "/upload?cid=" + cid + "&docid=" + doc.id + "&scanner=S1", body, "multipart/form-data; boundary=XyZ");
             Assert.Equal(200, a.Status);
 
@@ -266,6 +289,10 @@ public class AgentTests
             Assert.Equal(ev.Result.id, file.id);
             Assert.Equal(new[] { "scan.jpg", "image/jpeg", "S1" }, new[] { file.name, file.content_type, file.scanner });
             Assert.Equal(content, new WebClient().DownloadData(file.url));
+
+            // As a client's writes may come in: a few bytes a read (header lines and the end split), or the line break before the end at a read's end.
+            Assert.Equal(content, Agent.Util.GetFile(Encoding.ASCII, "--XyZ", new Trickle(body)).Content);
+            Assert.Equal(new byte[917], Agent.Util.GetFile(Encoding.ASCII, "--XyZ", new MemoryStream(multipart(new byte[917]))).Content);
         }
     }
 
@@ -279,6 +306,7 @@ public class AgentTests
             "Path,DocType,DocTitle,custId,custName",
             "a.png,INV,Imported A,123,\"Acme, Ltd\"",
             "missing.png,INV,Imported B,124,Bob",
+            "", // a short row: no file
             "a.png,XXX,Imported C,125,Cat" });
         Assert.Null(f.Rpc("ImportCSV", csv));
 
@@ -297,6 +325,7 @@ public class AgentTests
         Assert.Equal(new[] {
             "\"Path\",\"DocType\",\"DocTitle\",\"custId\",\"custName\",\"Reason\"",
             "\"missing.png\",\"INV\",\"Imported B\",\"124\",\"Bob\",\"File not found\"",
+            "\"\",\"File not found\"",
             "\"a.png\",\"XXX\",\"Imported C\",\"125\",\"Cat\",\"DocType not found\"" },
             File.ReadAllLines(Path.Combine(dir, "import-" + jobId + "-failed.csv")));
 
@@ -374,6 +403,7 @@ public class AgentTests
                     using (var bmp = new Bitmap(new MemoryStream(img.Bytes))) Assert.Equal(ImageFormat.Jpeg.Guid, bmp.RawFormat.Guid);
                     File.Delete(Path.Combine(Path.GetTempPath(), "scancache", url.Substring(1)));
                 }
+                Assert.Equal(404, f.Http("GET", "/" + Path.Combine(feeder, "p1.png")).Status); // a file outside the scan cache
             }
         }
         finally

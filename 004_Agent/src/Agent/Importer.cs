@@ -196,7 +196,7 @@ namespace Agent
                             var fields = new Dictionary<string,string>();
                             for (int f = 0, fCount = header.Length; f < fCount; f++)
                             {
-                                fields[header[f]] = data[f];
+                                fields[header[f]] = f < data.Length ? data[f] : ""; // a short row (a blank line) lacks the last fields
                             }
 
                             var file = fields[FIELD_PATH];

@@ -425,8 +425,18 @@ namespace Agent
             var method = context.Request.HttpMethod;
             url = url.Substring(1); //strp the first slash
 
-            response.AddHeader("Access-Control-Allow-Origin", "*");
-            if (method.Equals("OPTIONS"))
+            // A web page (it sends an Origin) may call from the web app's origin only; before that is known, only to log in (SetSession).
+            var origin = request.Headers["Origin"];
+            var webApp = Program.Session != null ? Program.Session.BaseUrl : Properties.Settings.Default.TELVEROHost;
+            var loggingIn = string.IsNullOrEmpty(webApp) && (method.Equals("OPTIONS") || url.Equals("rpc"));
+            var allowed = origin == null || (!string.IsNullOrEmpty(webApp) && origin.Equals(new Uri(webApp).GetLeftPart(UriPartial.Authority), StringComparison.OrdinalIgnoreCase));
+            if (allowed || loggingIn)
+                response.AddHeader("Access-Control-Allow-Origin", origin ?? "*");
+            if (!allowed && !loggingIn)
+            {
+                response.StatusCode = 403;
+            }
+            else if (method.Equals("OPTIONS"))
             {
                 // CORS stuff. Always returns 200 OK
                 response.AddHeader("Access-Control-Allow-Methods", "*");
@@ -516,7 +526,11 @@ namespace Agent
                         var payload = Json.Decode<JsonRequest>(content);
                         // Get all public static methods 
                         MethodInfo cur_method = Handler.GetType().GetMethod(payload.method);
-                        if (cur_method != null)
+                        if (!allowed && payload.method != "SetSession")
+                        {
+                            response.StatusCode = 403;
+                        }
+                        else if (cur_method != null)
                         {
                             try
                             {
@@ -604,11 +618,11 @@ namespace Agent
                         }
                     }
                 }
-                else if (File.Exists(Path.Combine(ScanCachePath, url)))
+                else if (Util.ResolveInside(ScanCachePath, url) is string cached && File.Exists(cached))
                 {
                     try
                     {
-                        byte[] buffer = File.ReadAllBytes(Path.Combine(ScanCachePath, url));
+                        byte[] buffer = File.ReadAllBytes(cached);
                         response.StatusCode = 200;
 
                         response.ContentType = mimeTypeMappings.TryGetValue(Path.GetExtension(url), out string mimeType) ? mimeType : "application/octet-stream";

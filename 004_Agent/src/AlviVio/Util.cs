@@ -89,8 +89,10 @@ namespace Agent
 					}
 					else
 					{
-						Array.Copy(buffer, len - boundaryLen, buffer, 0, boundaryLen);
-						len = input.Read(buffer, boundaryLen, 1024 - boundaryLen);
+						Int32 kept = Math.Min(len, boundaryLen);
+						Array.Copy(buffer, len - kept, buffer, 0, kept);
+						len = input.Read(buffer, kept, 1024 - kept);
+						len = len > 0 ? len + kept : 0;
 					}
 				}
 
@@ -110,10 +112,10 @@ namespace Agent
 
 						Int32 newLineAt = startPos;
 
-						startPos = Array.IndexOf(buffer, nbyte, startPos);
+						startPos = Array.IndexOf(buffer, nbyte, startPos, len - startPos);
 						Byte[] headerBuff = new Byte[1024];
 
-						Array.Copy(buffer, newLineAt, headerBuff, 0, startPos - newLineAt);
+						Array.Copy(buffer, newLineAt, headerBuff, 0, (startPos >= 0 ? startPos : len) - newLineAt);
 						var header = Encoding.UTF8.GetString(headerBuff);
 
 						if (header.StartsWith("Content-Disposition:"))
@@ -140,7 +142,12 @@ namespace Agent
 						}
 						else
 						{
-							len = input.Read(buffer, 0, 1024);
+							// the line goes on in the next read: keep what came of it, read on behind it
+							Int32 kept = len - newLineAt;
+							Array.Copy(buffer, newLineAt, buffer, 0, kept);
+							len = input.Read(buffer, kept, 1024 - kept);
+							len = len > 0 ? len + kept : 0;
+							startPos = 0;
 						}
 					}
 				}
@@ -157,15 +164,19 @@ namespace Agent
 						if (endPos > 0) output.Write(buffer, 0, endPos - 2);
 						break;
 					}
-					else if (len <= boundaryLen)
+					else if (len <= boundaryLen + 2)
 					{
-						throw new Exception("End Boundaray Not Found");
+						// too little to tell from the line break and end boundary: read on
+						Int32 read = input.Read(buffer, len, 1024 - len);
+						if (read == 0) throw new Exception("End Boundaray Not Found");
+						len += read;
 					}
 					else
 					{
-						output.Write(buffer, 0, len - boundaryLen);
-						Array.Copy(buffer, len - boundaryLen, buffer, 0, boundaryLen);
-						len = input.Read(buffer, boundaryLen, 1024 - boundaryLen) + boundaryLen;
+						// keep back the line break before a boundary that may begin here
+						output.Write(buffer, 0, len - boundaryLen - 2);
+						Array.Copy(buffer, len - boundaryLen - 2, buffer, 0, boundaryLen + 2);
+						len = input.Read(buffer, boundaryLen + 2, 1024 - boundaryLen - 2) + boundaryLen + 2;
 					}
 				}
 
@@ -1469,7 +1480,7 @@ IF EXIST ""{appRefPath}"" (
 
 
 		/// <summary>Full path of a file name under a folder; null when it would lie outside that folder.</summary>
-		private static string ResolveInside(string baseDir, string name)
+		internal static string ResolveInside(string baseDir, string name)
 		{
 			try
 			{
