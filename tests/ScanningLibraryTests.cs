@@ -145,7 +145,7 @@ namespace Tests
                 lock (got)
                 {
                     Assert.All(got, e => Assert.True(e.topic == "agent-7" && e.message.id == "req-1"));
-                    Assert.Equal(new[] { "ack 0  ", "page 1 p1.json {\"Key\":\"k1\"}", "ping 2  ", "page 3 p2.json stub", "final 4  []" },
+                    Assert.Equal(new[] { "ack 0  ", "page 1 p1.json {\"Key\":\"k1\"}", "ping 2  ", "page 3 p2.json stub", "final 4 req-1.json []" },
                         got.Select(e => e.message.kind + " " + e.message.seq + " " + e.message.file + " " + (e.message.stub ? "stub" + e.message.data : e.message.data)));
                 }
             }

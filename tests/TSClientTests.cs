@@ -202,6 +202,7 @@ namespace Tests
             // As the Agent reads an error response (Util.DecodeResponse).
             Assert.Equal("Scanner not found", Json.Decode<Dictionary<string, string>>(resp)["Msg"]);
             Assert.DoesNotContain(events, e => e.kind == "page");
+            Assert.Contains("Msg", Json.Decode<Dictionary<string, string>>(Run("DeviceProps", new object[0]).resp).Keys); // no device id: answered too
         }
     }
 }

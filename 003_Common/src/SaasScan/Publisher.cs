@@ -8,7 +8,8 @@ namespace Scan
     /// <summary>
     /// Pushes the events of a request from the Remote Desktop host to the agent through the document
     /// service: ack first, then pages, pings and the final response numbered 1, 2, 3… (the agent treats
-    /// a gap as lost). Data too large for an event goes as a stub that names the file on the drive.
+    /// a gap as lost). Data too large for an event goes as a stub that names the file on the drive
+    /// (a page's file in the request's folder; the final response's "<id>.json" beside that folder).
     /// A failed post is logged; the files on the drive stay the fallback.
     /// </summary>
     public class Publisher
@@ -47,7 +48,7 @@ namespace Scan
 
         public void Final(string json)
         {
-            Send("final", null, json);
+            Send("final", Req.id + ".json", json);
         }
 
         public void Dispose()

@@ -314,6 +314,7 @@ namespace Scan
 				catch(Exception ex)
 				{
 					Log(ex);
+					writeResponse(new { Msg = ex.Message });
 				}
 				finally
 				{

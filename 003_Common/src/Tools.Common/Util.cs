@@ -64,34 +64,40 @@ namespace Tools.Common
         {
             Extracted extracted = new Extracted { };
             var pdfdocument = new iText.Kernel.Pdf.PdfDocument(new PdfReader(path));
-            extracted.Pages = pdfdocument.GetNumberOfPages();
-            if (pageOnly) return extracted; // We are not extracting text...
-            // Extract text from document...
-            var strategy = new SimpleTextExtractionStrategy();
-            var trimText = new Dictionary<string, bool>();
-            Regex texRe = new Regex(@"[^a-zA-Z0-9,:/\\\.\(\)-]");
-            var pageLen = 0;
-            for (var p = 1; p <= pdfdocument.GetNumberOfPages(); p++)
+            try
             {
-                string currentText = PdfTextExtractor.GetTextFromPage(pdfdocument.GetPage(p), strategy);
-                var found = Regex.Replace(currentText, @"[^\u0000-\u007F]+", string.Empty).Split(new char[] { ' ', '?', '\n', '|', '[', ']' }, StringSplitOptions.RemoveEmptyEntries);
-                foreach (var f in found)
+                extracted.Pages = pdfdocument.GetNumberOfPages();
+                if (pageOnly) return extracted; // We are not extracting text...
+                // Extract text from document...
+                var strategy = new SimpleTextExtractionStrategy();
+                var trimText = new Dictionary<string, bool>();
+                Regex texRe = new Regex(@"[^a-zA-Z0-9,:/\\\.\(\)-]");
+                var pageLen = 0;
+                for (var p = 1; p <= pdfdocument.GetNumberOfPages(); p++)
                 {
-                    var w = texRe.Replace(f, string.Empty).ToLower();
-                    w = w.Replace("--", string.Empty).Replace("..", string.Empty).Replace(",,", string.Empty).Replace("**", string.Empty);
-                    if (w.Length > 25 || w.Length <= 2 || StopWords.ContainsKey(w)) continue; // Remove long, short and stop words
-                    if (trimText.ContainsKey(w) == false)
+                    string currentText = PdfTextExtractor.GetTextFromPage(pdfdocument.GetPage(p), strategy);
+                    var found = Regex.Replace(currentText, @"[^\u0000-\u007F]+", string.Empty).Split(new char[] { ' ', '?', '\n', '|', '[', ']' }, StringSplitOptions.RemoveEmptyEntries);
+                    foreach (var f in found)
                     {
-                        pageLen += w.Length;
-                        trimText[w] = true; // Distinc
-                        if (pageLen > 500 * 1600) break;
+                        var w = texRe.Replace(f, string.Empty).ToLower();
+                        w = w.Replace("--", string.Empty).Replace("..", string.Empty).Replace(",,", string.Empty).Replace("**", string.Empty);
+                        if (w.Length > 25 || w.Length <= 2 || StopWords.ContainsKey(w)) continue; // Remove long, short and stop words
+                        if (trimText.ContainsKey(w) == false)
+                        {
+                            pageLen += w.Length;
+                            trimText[w] = true; // Distinc
+                            if (pageLen > 500 * 1600) break;
+                        }
                     }
+                    // should have filled the buffer by now so breal all pages...
+                    if (pageLen > 500 * 1600) break;
                 }
-                // should have filled the buffer by now so breal all pages...
-                if (pageLen > 500 * 1600) break;
+                extracted.Text = string.Join(" ", trimText.Keys);
             }
-            pdfdocument.Close();
-            extracted.Text = string.Join(" ", trimText.Keys);
+            finally
+            {
+                pdfdocument.Close();
+            }
             return extracted;
         }
         /// <summary>Orientation-only OCR over the image as given; rotates the image upright.
