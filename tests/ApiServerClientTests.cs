@@ -92,6 +92,8 @@ namespace Tests
             Assert.Equal(q1.id, client.GetOrCreateFolder("archive/2024 q1").id);
             Assert.Equal(1, client.GetOrCreateFolder("Invoices", "Invoices").id);
             Assert.Equal(3, client.GetFolders().result.Count);
+            var acme = client.GetOrCreateFolder("Clients/Acme", "C-ACME");
+            Assert.Equal(acme.id, client.GetFolders(new API.ListRequest { filter = "code:s:C-ACME" }).result.Single().id); // the leaf only has the code
         }
 
         [Fact]
@@ -169,6 +171,12 @@ namespace Tests
                 ServerPath = Path.Combine(dir, "DBTServer.exe") // no Agent here: Init sets the session, then reports the start that failed
             };
             Assert.Contains("DBTServer.exe", telvero.Init());
+            telvero.ServerPath = "/bin/true"; // ends at once, without taking the session
+            string ended = null;
+            var init = new Thread(() => ended = telvero.Init());
+            init.Start();
+            Assert.True(init.Join(20000), "Init returns");
+            Assert.StartsWith("DBTServer ended", ended);
             telvero.Path = Path.Combine(dir, "INV-2001.pdf");
             File.WriteAllBytes(telvero.Path, Encoding.ASCII.GetBytes("%PDF-1.4 << /Type /Page >>"));
             Assert.Null(telvero.UploadDocument());

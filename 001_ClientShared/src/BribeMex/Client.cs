@@ -242,7 +242,7 @@ namespace BribeMex {
 				string filter = ((!string.IsNullOrEmpty(code)) && (i == parts.Length - 1) ? "code:s:" + code : "name:i:" + part) + "|parent:n:" + (currentFolder == null ? 0 : currentFolder.id);
 				var folders = this.Request<List<Folder>>("GET", "folders?filter=" + filter, null);
 				if (folders.result.Count == 0) {
-					currentFolder = this.Request<Folder>("POST", "folders", new { name = part, code = code, parent = currentFolder!=null?currentFolder.id:0 });
+					currentFolder = this.Request<Folder>("POST", "folders", new { name = part, code = i == parts.Length - 1 ? code : null, parent = currentFolder!=null?currentFolder.id:0 });
 				} else {
 					currentFolder = folders.result[0];
 				}

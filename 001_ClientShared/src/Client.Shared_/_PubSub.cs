@@ -140,6 +140,11 @@ namespace BribeMex
                             this.Ack(topic);
                         }
                     }
+                    else
+                    {
+                        stream.Close();
+                        throw new EndOfStreamException("The event stream of " + topic + " ended"); // Subscribe connects again
+                    }
                 }
 
                 lock (this.Subscription)

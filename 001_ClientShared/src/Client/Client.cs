@@ -75,11 +75,15 @@ namespace ZalveTec {
           ZalveTec.OrgId = user.org.id;
         }
         var wait = new AutoResetEvent(false);
-        var result = RunServer(new JsonRequest() { method = "SetSession", args = new object[] { ZalveTec.APIUrl, ZalveTec.Token, ZalveTec.OrgId.ToString(), ZalveTec.UserAgent, false } }, () => {
+        string error = null;
+        var result = RunServer(new JsonRequest() { method = "SetSession", args = new object[] { ZalveTec.APIUrl, ZalveTec.Token, ZalveTec.OrgId.ToString(), ZalveTec.UserAgent, false } }, (err) => {
+          error = err;
           wait.Set();
         });
-        if (result == null)
+        if (result == null) {
           wait.WaitOne();
+          result = error;
+        }
         return result;
       } catch (API.Exception ex) {
         return Json.Encode(ex.Error);
@@ -350,7 +354,7 @@ namespace ZalveTec {
 
     //// local helper functions
 
-    private string RunServer(JsonRequest req, Action onComplete = null) {
+    private string RunServer(JsonRequest req, Action<string> onComplete = null) {
 
       // make sure server path is set
       if (AutoUpdateServer && ServerPath == null) {
@@ -434,7 +438,13 @@ namespace ZalveTec {
               Arguments = "--payload=\"" + req.ToPayloadString() + "\""
             }
           };
-          process.OutputDataReceived += (sender, args) => { if (args.Data == "ProcessedPayload") onComplete(); };
+          var completed = false; // by the payload taken, or by the end of the server's output without it
+          process.OutputDataReceived += (sender, args) => {
+            if (!completed && (args.Data == "ProcessedPayload" || args.Data == null)) {
+              completed = true;
+              onComplete(args.Data == null ? "DBTServer ended before it took the request\r\n" + ServerPath : null);
+            }
+          };
           process.Start();
           process.BeginOutputReadLine();
         }
