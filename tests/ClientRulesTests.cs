@@ -39,6 +39,19 @@ namespace Tests
         }
 
         [Fact]
+        public void NumbersAreWrittenAndReadWithADecimalPointInAnyCulture()
+        {
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal("{\"width\":1.5}", Json.Encode(new { width = 1.5m }));
+                Assert.Equal(1.5m, Json.Decode<decimal>("1.5"));
+            }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
+        }
+
+        [Fact]
         public void MalformedJsonFails()
         {
             Assert.ThrowsAny<System.Exception>(() => Json.Decode<API.Document>("{\"id\":1"));

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -417,7 +418,7 @@ namespace BribeMex
         {
           try
           {
-            cast = decimal.Parse(ParseType(type).ToString());
+            cast = decimal.Parse(ParseType(type).ToString(), CultureInfo.InvariantCulture);
           }
           catch (Exception) { Fail("Couldn't cast as number"); }
         });
@@ -430,8 +431,8 @@ namespace BribeMex
       decimal d;
       double n;
       var s = m.Groups[1].Value;
-      if (decimal.TryParse(s, out d)) return d;
-      if (double.TryParse(s, out n)) return (decimal)n;
+      if (decimal.TryParse(s, NumberStyles.Number, CultureInfo.InvariantCulture, out d)) return d;
+      if (double.TryParse(s, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out n)) return (decimal)n;
       Fail("Invalid number");
       return 0;
     }
@@ -802,7 +803,7 @@ namespace BribeMex
     public void WriteNumber(decimal d)
     {
       WriteDelim(",");
-      Append(d.ToString());
+      Append(d.ToString(CultureInfo.InvariantCulture));
     }
     public void WriteObjectStart()
     {
