@@ -89,10 +89,7 @@ namespace Agent
 					}
 					else
 					{
-						Int32 kept = Math.Min(len, boundaryLen);
-						Array.Copy(buffer, len - kept, buffer, 0, kept);
-						len = input.Read(buffer, kept, 1024 - kept);
-						len = len > 0 ? len + kept : 0;
+						len = ReadOn(input, buffer, len - Math.Min(len, boundaryLen), len);
 					}
 				}
 
@@ -142,11 +139,8 @@ namespace Agent
 						}
 						else
 						{
-							// the line goes on in the next read: keep what came of it, read on behind it
-							Int32 kept = len - newLineAt;
-							Array.Copy(buffer, newLineAt, buffer, 0, kept);
-							len = input.Read(buffer, kept, 1024 - kept);
-							len = len > 0 ? len + kept : 0;
+							// the line goes on in the next read: keep what came of it
+							len = ReadOn(input, buffer, newLineAt, len);
 							startPos = 0;
 						}
 					}
@@ -167,22 +161,30 @@ namespace Agent
 					else if (len <= boundaryLen + 2)
 					{
 						// too little to tell from the line break and end boundary: read on
-						Int32 read = input.Read(buffer, len, 1024 - len);
-						if (read == 0) throw new Exception("End Boundaray Not Found");
-						len += read;
+						len = ReadOn(input, buffer, 0, len);
+						if (len == 0) throw new Exception("End Boundaray Not Found");
 					}
 					else
 					{
 						// keep back the line break before a boundary that may begin here
 						output.Write(buffer, 0, len - boundaryLen - 2);
-						Array.Copy(buffer, len - boundaryLen - 2, buffer, 0, boundaryLen + 2);
-						len = input.Read(buffer, boundaryLen + 2, 1024 - boundaryLen - 2) + boundaryLen + 2;
+						len = ReadOn(input, buffer, len - boundaryLen - 2, len);
 					}
 				}
 
 				rdata.Content = output.ToArray();
 				return rdata;
 			}
+		}
+
+
+		/// <summary>Moves buffer[from..len) to the start of the buffer and reads on behind it: the new length, 0 at the end of the input.</summary>
+		static Int32 ReadOn(Stream input, Byte[] buffer, Int32 from, Int32 len)
+		{
+			Int32 kept = len - from;
+			Array.Copy(buffer, from, buffer, 0, kept);
+			Int32 read = input.Read(buffer, kept, buffer.Length - kept);
+			return read > 0 ? read + kept : 0;
 		}
 
 
