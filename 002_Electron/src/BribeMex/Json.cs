@@ -283,7 +283,7 @@ namespace BribeMex
         {
           if (firstChar == '[') //some arrays can't be converted into a List<> (ex arrays with "0" indexes), so we'll go to ParseArray manually to verify and put in a List<>
           {
-            var generic = (IList)new List<object>();
+            var generic = new List<object>();
             ParseArray((p, d) => generic.Add(ParseValue(t)));
             return generic;
           }
@@ -340,8 +340,8 @@ namespace BribeMex
       var pattern = m.Groups[1].Value;
       var modifiers = m.Groups[2].Value;
       var options = RegexOptions.None;
-      var reconizedModifiers = new Dictionary<string, RegexOptions>() { { "i", RegexOptions.IgnoreCase }, { "m", RegexOptions.Multiline }, { "s", RegexOptions.Singleline } };
-      foreach (var kv in reconizedModifiers)
+      var recognizedModifiers = new Dictionary<string, RegexOptions>() { { "i", RegexOptions.IgnoreCase }, { "m", RegexOptions.Multiline }, { "s", RegexOptions.Singleline } };
+      foreach (var kv in recognizedModifiers)
       {
         if (modifiers.Contains(kv.Key)) options |= kv.Value;
       }
@@ -353,9 +353,9 @@ namespace BribeMex
       if (t.GetConstructors().Any(ctor => ctor.GetParameters().Length == 0))
         return Activator.CreateInstance(t);
 
-      var ctor2 = t.GetConstructors().Select(ctor => ctor.GetParameters().Select(p => p.DefaultValue).ToArray()).FirstOrDefault();
-      if (ctor2 != null)
-        return Activator.CreateInstance(t, ctor2);
+      var defaultArgs = t.GetConstructors().Select(ctor => ctor.GetParameters().Select(p => p.DefaultValue).ToArray()).FirstOrDefault();
+      if (defaultArgs != null)
+        return Activator.CreateInstance(t, defaultArgs);
       throw new Exception("Can't instantiate " + t.FullName + " because constructor needs parameters");
     }
 

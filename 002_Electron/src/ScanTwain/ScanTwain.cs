@@ -75,8 +75,8 @@ namespace ScanTwain
                             List<Scanner> list = new List<Scanner>();
                             foreach (var ds in Session)
                             {
-                                bool isPS = ds.Name.ToLower().Contains("paperstream");
-                                list.Add(new Scanner { Id = "tw-" + ds.Id.ToString(), Name = (isPS ? "" : "TW ") + ds.Name });
+                                bool isPaperStream = ds.Name.ToLower().Contains("paperstream");
+                                list.Add(new Scanner { Id = "tw-" + ds.Id.ToString(), Name = (isPaperStream ? "" : "TW ") + ds.Name });
                             }
 
                             result = Json.Encode(list);
