@@ -13,7 +13,7 @@ namespace BribeMex {
 			try {
 				ServicePointManager.SecurityProtocol =
 				   SecurityProtocolType.Tls12 |
-				   (SecurityProtocolType)0x00003000;   // TLS 1.3 by numeric value
+				   SecurityProtocolType.Tls13;
 			} catch (NotSupportedException) {
 				ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 			}
@@ -73,7 +73,7 @@ namespace BribeMex {
 							}
 							var obj = result.Length > 0 ? Json.Decode<T>(result) : Activator.CreateInstance(typeof(T));
 							if (obj is API.Base) {
-								API.Base b = (API.Base)(object)(T)obj;
+								API.Base b = (API.Base)obj;
 								b.SetStatusCode(((HttpWebResponse)httpResponse).StatusCode);
 								b.SetClient(this);
 							}

@@ -163,10 +163,10 @@ namespace BribeMex
             return ret;
         }
 
-        public static void DownloadFile(string url, string filename, int timoutMins = 5)
+        public static void DownloadFile(string url, string filename, int timeoutMins = 5)
         {
             HttpWebRequest req = (HttpWebRequest)HttpWebRequest.Create(url);
-            req.Timeout = (timoutMins * 60 * 1000);
+            req.Timeout = (timeoutMins * 60 * 1000);
             HttpWebResponse response = (HttpWebResponse)req.GetResponse();
 
             using (FileStream FS = File.OpenWrite(filename))
@@ -175,10 +175,10 @@ namespace BribeMex
             }
         }
 
-        public static string ReadFromUrl(string url, int timoutMins = 5)
+        public static string ReadFromUrl(string url, int timeoutMins = 5)
         {
             HttpWebRequest req = (HttpWebRequest)HttpWebRequest.Create(url);
-            req.Timeout = (timoutMins * 60 * 1000);
+            req.Timeout = (timeoutMins * 60 * 1000);
 
             using (Stream responseBody = ((HttpWebResponse)req.GetResponse()).GetResponseStream())
             {

@@ -46,7 +46,7 @@ namespace ZalveTec {
     public string WindowTitle { get; set; }
     public bool HaveDocumentsChanged { get; private set; }
 
-    Client ZalveTec = new Client();
+    Client Client = new Client();
 
     public string GetVersion() {
       return new FileInfo(Assembly.GetExecutingAssembly().Location).LastWriteTime.ToString("s");
@@ -61,22 +61,22 @@ namespace ZalveTec {
         return "Need Token";
 
       if (!string.IsNullOrEmpty(OrgId)) {
-        ZalveTec.OrgId = long.Parse(OrgId);
+        Client.OrgId = long.Parse(OrgId);
       }
 
       if (!string.IsNullOrEmpty(APIUrl))
-        ZalveTec.APIUrl = APIUrl;
+        Client.APIUrl = APIUrl;
 
-      ZalveTec.Token = Token;
+      Client.Token = Token;
 
       try {
-        if (ZalveTec.OrgId == 0) {
-          var user = ZalveTec.CurrentUser();
-          ZalveTec.OrgId = user.org.id;
+        if (Client.OrgId == 0) {
+          var user = Client.CurrentUser();
+          Client.OrgId = user.org.id;
         }
         var wait = new AutoResetEvent(false);
         string error = null;
-        var result = RunServer(new JsonRequest() { method = "SetSession", args = new object[] { ZalveTec.APIUrl, ZalveTec.Token, ZalveTec.OrgId.ToString(), ZalveTec.UserAgent, false } }, (err) => {
+        var result = RunServer(new JsonRequest() { method = "SetSession", args = new object[] { Client.APIUrl, Client.Token, Client.OrgId.ToString(), Client.UserAgent, false } }, (err) => {
           error = err;
           wait.Set();
         });
@@ -141,8 +141,8 @@ namespace ZalveTec {
         }
         else
           headers.AddRange(Headers.Split('|').Select(h => {
-            var parts = h.Split('=').ToArray();
-            var keyParts = parts[1].Split(';').ToArray();
+            var parts = h.Split('=');
+            var keyParts = parts[1].Split(';');
             return new {
               key = parts[0],
               label = keyParts[0],
@@ -211,13 +211,13 @@ namespace ZalveTec {
               filters.Add(f.id + ":i:" + fields[f.id]);
           });
 
-          var list = ZalveTec.GetDocuments(new ListRequest() { filter = string.Join("|", filters), limit = 1 });
+          var list = Client.GetDocuments(new ListRequest() { filter = string.Join("|", filters), limit = 1 });
           if (list.result.Count > 0)
             doc = list.result[0];
         }
 
         if (doc == null) {
-          doc = ZalveTec.CreateDocument(new API.Document() {
+          doc = Client.CreateDocument(new API.Document() {
             name = name,
             store = GetStoreIdByCode(),
             type = docType.id,
@@ -247,7 +247,7 @@ namespace ZalveTec {
         }
         catch (Exception ex) {
           if (docCreated)
-            ZalveTec.DeleteDocument(doc.id);
+            Client.DeleteDocument(doc.id);
           throw ex;
         }
 
@@ -272,7 +272,7 @@ namespace ZalveTec {
               return "|" + kvp.Key + (int.TryParse(kvp.Value, out i) ? ":i:" : ":s:") + kvp.Value;
             }));
 
-        var result = ZalveTec.GetDocuments(new ListRequest() { filter = filterValue, query = search, limit = 1000 });
+        var result = Client.GetDocuments(new ListRequest() { filter = filterValue, query = search, limit = 1000 });
         if (result.result.Count == 0)
           return "[]";
 
@@ -301,7 +301,7 @@ namespace ZalveTec {
 
     public string GetRoles() {
       try {
-        var result = ZalveTec.GetRoles();
+        var result = Client.GetRoles();
         if (result.result.Count == 0)
           return "[]";
 
@@ -313,10 +313,10 @@ namespace ZalveTec {
     }
 
     public void LoadFolders() {
-      var result = ZalveTec.GetFolders();
+      var result = Client.GetFolders();
       var folders = new List<Folder>(result.result);
       while (!string.IsNullOrEmpty(result.cursor)) {
-        result = ZalveTec.GetFolders(new ListRequest() { cursor = result.cursor });
+        result = Client.GetFolders(new ListRequest() { cursor = result.cursor });
         folders.AddRange(result.result);
         if (result?.result?.Count == 0)
           break;
@@ -467,9 +467,9 @@ namespace ZalveTec {
         throw new Exception("Need StoreCode");
 
       if (!Stores.ContainsKey(StoreCode)) {
-        var response = ZalveTec.GetStores(new ListRequest() { filter = "code:s:" + StoreCode, limit = 1 });
+        var response = Client.GetStores(new ListRequest() { filter = "code:s:" + StoreCode, limit = 1 });
         if (response.result.Count == 0) {
-          response = ZalveTec.GetStores(new ListRequest());
+          response = Client.GetStores(new ListRequest());
           foreach (var store in response.result) {
             Stores[store.code] = store.id;
             Stores[store.code.TrimStart('0')] = store.id;
@@ -490,7 +490,7 @@ namespace ZalveTec {
       }
 
       if (!FolderMap.ContainsKey(code)) {
-        FolderMap[code] = ZalveTec.GetOrCreateFolder(code, code).id;
+        FolderMap[code] = Client.GetOrCreateFolder(code, code).id;
       }
       if (FolderMap.TryGetValue(code, out long folderId)) {
         return folderId;
@@ -503,7 +503,7 @@ namespace ZalveTec {
         throw new Exception("Need FormCode");
 
       if (!Forms.ContainsKey(FormCode)) {
-        var response = ZalveTec.GetDocTypes(new ListRequest() { filter = "code:s:" + FormCode, limit = 1 });
+        var response = Client.GetDocTypes(new ListRequest() { filter = "code:s:" + FormCode, limit = 1 });
         if (response.result.Count == 0)
           throw new Exception("FormCode " + FormCode + " not found");
 
@@ -546,7 +546,7 @@ namespace ZalveTec {
     }
 
     public string CurrentUser() {
-      var value = ZalveTec.CurrentUser();
+      var value = Client.CurrentUser();
       return Json.Encode(value);
     }
   }
