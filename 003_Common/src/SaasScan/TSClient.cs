@@ -36,8 +36,7 @@ namespace Scan
 			String folderPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 			String assemblyPath = Path.Combine(folderPath, new AssemblyName(args.Name).Name + ".dll");
 			if (!File.Exists(assemblyPath)) return null;
-			Assembly assembly = Assembly.LoadFrom(assemblyPath);
-			return assembly;
+			return Assembly.LoadFrom(assemblyPath);
 		}
 
 		private static string ResolveCommandPath(string id)
@@ -81,11 +80,11 @@ namespace Scan
 
 			try
 			{
-				WtsApi32.ChannelDef[] ChannelDefArray = new WtsApi32.ChannelDef[1];
-				ChannelDefArray[0] = new WtsApi32.ChannelDef();
+				WtsApi32.ChannelDef[] channelDefs = new WtsApi32.ChannelDef[1];
+				channelDefs[0] = new WtsApi32.ChannelDef();
 				entryPoints = entry;
-				ChannelDefArray[0].name = ChannelName;
-				var rc = entryPoints.VirtualChannelInit.Invoke(ref Channel, ChannelDefArray, 1, 1, channelInitEventDelegate);
+				channelDefs[0].name = ChannelName;
+				var rc = entryPoints.VirtualChannelInit.Invoke(ref Channel, channelDefs, 1, 1, channelInitEventDelegate);
 				if (rc != WtsApi32.ChannelReturnCodes.Ok)
 				{
 					Log("INFO", "VirtualChannelInit: error " + rc.ToString());
@@ -179,7 +178,7 @@ namespace Scan
 							MsgResult = CurrentMsg.Take(MsgSize).ToArray();
 							CurrentMsg = CurrentMsg.Skip(MsgSize).ToList();
 
-							if (MsgType == "Q")
+							if (MsgType == Transport.TYPE_JSON_REQ)
 							{
 								var msg = Encoding.UTF8.GetString(MsgResult);
 								if (msg.Length > 0)
@@ -246,19 +245,19 @@ namespace Scan
 					else if (req.method == "OpenWeb")
 					{
 						var url = "https://api.bribemex.com";
-						url = OpenWebUrl.Build((object[])req.args, url);
+						url = OpenWebUrl.Build(req.args, url);
 						Open(url);
 						StartWebScanAgent();
 						writeResponse("OK");
 					}
 					else if (req.method == "StopScan")
 					{
-						Scanning.StopScan(((object[])req.args)[0].ToString());
+						Scanning.StopScan(req.args[0].ToString());
 						writeResponse("OK");
 					}
 					else if (req.method == "DeviceProps")
 					{
-						writeResponse(Scanning.DeviceProps(((object[])req.args)[0].ToString()));
+						writeResponse(Scanning.DeviceProps(req.args[0].ToString()));
 					}
 					else if (req.method == "StartScan")
 					{
@@ -286,12 +285,12 @@ namespace Scan
 						ping.Start();
 						try
 						{
-							var json2 = ((object[])req.args)[2].ToString();
+							var optionsJson = req.args[2].ToString();
 							var opts =
-								String.IsNullOrEmpty(json2) ?
+								String.IsNullOrEmpty(optionsJson) ?
 								new ScanOptions() :
-								Json.Decode<ScanOptions>(json2);
-							var res = Tools.Common.Scanning.Scan(((object[])req.args)[1].ToString(), opts, onImage);
+								Json.Decode<ScanOptions>(optionsJson);
+							var res = Tools.Common.Scanning.Scan(req.args[1].ToString(), opts, onImage);
 							foreach (ImageResult img in res)
 								img.Content = null;
 							File.WriteAllText(Path.Combine(pubDir, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + "-final.json"), "FINAL");

@@ -64,8 +64,8 @@ namespace NTwain64
             {
                 if (!Session.IsDsmOpen) // Open DSM if not open
                 {
-                    var ss = NTwainCommon.Scanner.OpenSession(Session);
-                    if (ss != ReturnCode.Success) throw new Exception("Failed to open twain session");
+                    var rc = NTwainCommon.Scanner.OpenSession(Session);
+                    if (rc != ReturnCode.Success) throw new Exception("Failed to open twain session");
                 }
                 var sourceId = Int32.Parse(deviceId.Split('-')[1]);
                 if (Session.CurrentSource != null && Session.CurrentSource.Id != sourceId)
@@ -74,8 +74,8 @@ namespace NTwain64
                 }
                 if (Session.CurrentSource == null) // Open Source if not open
                 {
-                    var ss = Session.OpenSource(sourceId);
-                    if (ss != ReturnCode.Success)
+                    var rc = Session.OpenSource(sourceId);
+                    if (rc != ReturnCode.Success)
                         throw new Exception("Failed to open source: " + sourceId);
                 }
             }
@@ -163,13 +163,13 @@ namespace NTwain64
                                     // NTwain WpfImageTools.ConvertToWpfBitmap
                                     var bitmap = nativeStream.ConvertToWpfBitmap();
 
-                                    using (MemoryStream msmp = new MemoryStream())
+                                    using (MemoryStream jpgStream = new MemoryStream())
                                     {
-                                        JpegBitmapEncoder jpgv = new JpegBitmapEncoder();
-                                        jpgv.Frames.Add(BitmapFrame.Create(bitmap));
+                                        JpegBitmapEncoder encoder = new JpegBitmapEncoder();
+                                        encoder.Frames.Add(BitmapFrame.Create(bitmap));
 
-                                        jpgv.Save(msmp);
-                                        ScannedImage?.Add(msmp.ToArray());
+                                        encoder.Save(jpgStream);
+                                        ScannedImage?.Add(jpgStream.ToArray());
                                     }
                                 }
                             }

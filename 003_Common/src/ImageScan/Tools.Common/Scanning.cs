@@ -258,7 +258,7 @@ namespace Tools.Common
             {
                 imageWorkers[i] = new Task(() =>
                 {
-                    ((Action)imageWorker)();
+                    imageWorker();
                 });
                 imageWorkers[i].Start();
             }
@@ -544,13 +544,12 @@ namespace Tools.Common
         {
             if (n < 350)
             {
-                Image image = bmp;
                 if (n >= 250)
-                    image.RotateFlip(RotateFlipType.Rotate270FlipNone);
+                    bmp.RotateFlip(RotateFlipType.Rotate270FlipNone);
                 else if (n >= 150)
-                    image.RotateFlip(RotateFlipType.Rotate180FlipNone);
+                    bmp.RotateFlip(RotateFlipType.Rotate180FlipNone);
                 else if (n >= 50)
-                    image.RotateFlip(RotateFlipType.Rotate90FlipNone);
+                    bmp.RotateFlip(RotateFlipType.Rotate90FlipNone);
             }
         }
 
@@ -644,18 +643,18 @@ namespace Tools.Common
             double stdDev = 0;
 
             BitmapData bdata = b.LockBits(new Rectangle(0, 0, b.Width, b.Height), ImageLockMode.ReadOnly, b.PixelFormat);
-            int bmd = bdata.Stride;
+            int stride = bdata.Stride;
             byte* p = (byte*)bdata.Scan0;
-            int nOffset = bmd - b.Width * 3;
+            int nOffset = stride - b.Width * 3;
             for (int y = 0; y < b.Height; ++y)
             {
                 for (int x = 0; x < b.Width; ++x)
                 {
                     count++;
                     byte blue = p[0];
-                    byte r = p[1];
-                    byte g = p[2];
-                    var rgb = Color.FromArgb(0, g, r, blue).ToArgb();
+                    byte green = p[1];
+                    byte red = p[2];
+                    var rgb = Color.FromArgb(0, red, green, blue).ToArgb();
                     rTotal += rgb;
 
                     var rMean = rTotal / count;

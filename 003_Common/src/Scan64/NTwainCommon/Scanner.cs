@@ -82,23 +82,23 @@ namespace NTwainCommon
 
         # region Set Scan Options
 
-        public static void SetOption(DataSource _dataSource, NTwainOption option)
+        public static void SetOption(DataSource dataSource, NTwainOption option)
         {
             ReturnCode ret;
             try
             {
-                if (_dataSource == null || !_dataSource.IsOpen || option == null) return;
+                if (dataSource == null || !dataSource.IsOpen || option == null) return;
 
                 #region ADF Paper Size
                 if (!string.IsNullOrEmpty(option.Size))
                 {
-                    var ICapSupportedSizes = _dataSource.Capabilities.ICapSupportedSizes;
+                    var ICapSupportedSizes = dataSource.Capabilities.ICapSupportedSizes;
                     if (ICapSupportedSizes.IsSupported)
                     {
                         if (Enum.IsDefined(typeof(SupportedSize), option.Size))
                         {
-                            var capRotationValue = (SupportedSize)Enum.Parse(typeof(SupportedSize), option.Size);
-                            ret = ICapSupportedSizes.SetValue(capRotationValue);
+                            var sizeValue = (SupportedSize)Enum.Parse(typeof(SupportedSize), option.Size);
+                            ret = ICapSupportedSizes.SetValue(sizeValue);
                             DebugLog(() => $"SetSize: {option.Size} -> {(ret == ReturnCode.Success ? "OK" : "Failed")}");
                         }
                     }
@@ -107,8 +107,8 @@ namespace NTwainCommon
                 #region DPI
                 if (option.DPI != null)
                 {
-                    var ICapXResolution = _dataSource.Capabilities.ICapXResolution;
-                    var ICapYResolution = _dataSource.Capabilities.ICapYResolution;
+                    var ICapXResolution = dataSource.Capabilities.ICapXResolution;
+                    var ICapYResolution = dataSource.Capabilities.ICapYResolution;
                     if (ICapXResolution.IsSupported && ICapYResolution.IsSupported)
                     {
                         ICapXResolution.SetValue((float)option.DPI.Value);
@@ -119,7 +119,7 @@ namespace NTwainCommon
                 #region BitDepthReduction (Black and White)
                 if (!string.IsNullOrEmpty(option.BitDepthReduction))
                 {
-                    var capBitDepthReduction = _dataSource.Capabilities.ICapBitDepthReduction;
+                    var capBitDepthReduction = dataSource.Capabilities.ICapBitDepthReduction;
                     if (capBitDepthReduction.IsSupported)
                     {
                         if (Enum.IsDefined(typeof(BitDepthReduction), option.BitDepthReduction))
@@ -134,7 +134,7 @@ namespace NTwainCommon
                 #region  PixelType
                 if (!string.IsNullOrEmpty(option.PixelType))
                 {
-                    var capPixelType = _dataSource.Capabilities.ICapPixelType;
+                    var capPixelType = dataSource.Capabilities.ICapPixelType;
                     if (capPixelType.IsSupported)
                     {
                         if (Enum.IsDefined(typeof(PixelType), option.PixelType))
@@ -150,7 +150,7 @@ namespace NTwainCommon
 
                 if (option.Threshold != null)
                 {
-                    var capThreshold = _dataSource.Capabilities.ICapThreshold;
+                    var capThreshold = dataSource.Capabilities.ICapThreshold;
                     if (capThreshold.IsSupported)
                     {
                         ret = capThreshold.SetValue(option.Threshold.Value);
@@ -165,16 +165,16 @@ namespace NTwainCommon
             }
         }
 
-        public static List<Dictionary<string, object>> GetOptions(DataSource _dataSource)
+        public static List<Dictionary<string, object>> GetOptions(DataSource dataSource)
         {
             var items = new List<Dictionary<string, object>>();
             try
             {
-                if (_dataSource == null || !_dataSource.IsOpen) return items;
+                if (dataSource == null || !dataSource.IsOpen) return items;
 
                 { // ADF Paper Size
                     Dictionary<String, Object> item = new Dictionary<string, object>();
-                    var ICapSupportedSizes = _dataSource.Capabilities.ICapSupportedSizes;
+                    var ICapSupportedSizes = dataSource.Capabilities.ICapSupportedSizes;
                     if (ICapSupportedSizes.IsSupported)
                     {
                         item["Name"] = item["Id"] = "Size";
@@ -186,7 +186,7 @@ namespace NTwainCommon
                 }
                 { // BitDepthReduction (Black and White)
                     Dictionary<String, Object> item = new Dictionary<string, object>();
-                    var capBitDepthReduction = _dataSource.Capabilities.ICapBitDepthReduction;
+                    var capBitDepthReduction = dataSource.Capabilities.ICapBitDepthReduction;
                     if (capBitDepthReduction.IsSupported)
                     {
                         item["Name"] = item["Id"] = "BitDepthReduction";
@@ -198,7 +198,7 @@ namespace NTwainCommon
                 }
                 {
                     Dictionary<String, Object> item = new Dictionary<string, object>();
-                    var capPixelType = _dataSource.Capabilities.ICapPixelType;
+                    var capPixelType = dataSource.Capabilities.ICapPixelType;
                     if (capPixelType.IsSupported)
                     {
                         item["Name"] = item["Id"] = "PixelType";
