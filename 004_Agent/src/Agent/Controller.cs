@@ -102,10 +102,10 @@ namespace Agent
                 {
                     try
                     {
-                        var nv = Tools.Common.Util.CheckNewVersion(false);
-                        if (nv != null)
+                        var newVersion = Tools.Common.Util.CheckNewVersion(false);
+                        if (newVersion != null)
                         {
-                            DownloadLatest.Text = "Install New Version (" + nv + ")";
+                            DownloadLatest.Text = "Install New Version (" + newVersion + ")";
                             DownloadLatest.Visible = true;
                         }
                     }
@@ -135,12 +135,11 @@ namespace Agent
             CreateSessionMenuItem.Click += CreateSession_Click;
             AgentMenu.Items.Add(CreateSessionMenuItem);
 
-            var sp = new ToolStripSeparator();
-            AgentMenu.Items.Add(sp);
+            AgentMenu.Items.Add(new ToolStripSeparator());
                          
-            var ch = new ToolStripMenuItem() { Text = "Exit" };
-            ch.Click += Exit_Click;
-            AgentMenu.Items.Add(ch);
+            var exitMenuItem = new ToolStripMenuItem() { Text = "Exit" };
+            exitMenuItem.Click += Exit_Click;
+            AgentMenu.Items.Add(exitMenuItem);
 
             return AgentMenu;
         }

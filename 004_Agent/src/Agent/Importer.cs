@@ -29,7 +29,7 @@ namespace Agent
         const string FIELD_DOC_TITLE = "DocTitle";
         const string FIELD_OVERWRITE = "Overwrite";
         const string FIELD_PATH = "Path";
-        static Regex RE = new Regex(",(?=(?:[^\"]*\"[^\"]*\")*(?![^\"]*\"))");
+        static Regex FieldSeparator = new Regex(",(?=(?:[^\"]*\"[^\"]*\")*(?![^\"]*\"))");
         const string FIELD_REASON = "Reason";
 
         public static void ResumeJobs()
@@ -182,7 +182,7 @@ namespace Agent
                     int i = 0;
                     while (!stopped && (line = sr.ReadLine()) != null)
                     {
-                        var data = RE.Split(line).Select(f => f.Trim('"')).ToArray();
+                        var data = FieldSeparator.Split(line).Select(f => f.Trim('"')).ToArray();
                         if (header == null)
                         {
                             header = data;

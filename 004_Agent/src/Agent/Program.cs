@@ -69,13 +69,13 @@ namespace Agent
 
             Environment.CurrentDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
-            string pName = String.Format(CultureInfo.InvariantCulture, "{0}~{1}~{2}~{3}", processName, Environment.UserDomainName, Environment.UserName, Port == 0 ? "P0" : "default");
+            string pipeName = String.Format(CultureInfo.InvariantCulture, "{0}~{1}~{2}~{3}", processName, Environment.UserDomainName, Environment.UserName, Port == 0 ? "P0" : "default");
 
             Action sendArgs = delegate ()
             {
                 if (vars.ContainsKey("payload"))
                 {
-                    using (var ps = new System.IO.Pipes.NamedPipeClientStream(".", pName, System.IO.Pipes.PipeDirection.Out))
+                    using (var ps = new System.IO.Pipes.NamedPipeClientStream(".", pipeName, System.IO.Pipes.PipeDirection.Out))
                     using (var sw = new StreamWriter(ps))
                     {
                         ps.Connect();
@@ -85,7 +85,7 @@ namespace Agent
                 }
             };
 
-            mutex = new Mutex(true, "Global\\" + pName, out mutexCreated);
+            mutex = new Mutex(true, "Global\\" + pipeName, out mutexCreated);
 
             if (!mutexCreated)
             {
@@ -117,7 +117,7 @@ namespace Agent
                 Process.Start(Tools.Common.Util.NewVersionPath);
             }
 
-            ArgsPipe = new System.IO.Pipes.NamedPipeServerStream(pName, System.IO.Pipes.PipeDirection.In);
+            ArgsPipe = new System.IO.Pipes.NamedPipeServerStream(pipeName, System.IO.Pipes.PipeDirection.In);
 
             try
             {

@@ -70,17 +70,17 @@ namespace Agent {
         public List<ImageResult> StartScan(string cid, string deviceId, string options) {
             var scanOptions = string.IsNullOrEmpty(options) ? new ScanOptions() : Json.Decode<ScanOptions>(options);
             Action<ImageResult> onImage = (ImageResult imageResult) => {
-                var iname = "Scan-" + imageResult.Key + ".jpg";
+                var imageName = "Scan-" + imageResult.Key + ".jpg";
                 var content = imageResult.Content;
                 imageResult.Content = null;
                 if (Program.Port > 0 && String.IsNullOrEmpty(imageResult.Url)) {
-                    imageResult.Url = Program.Session.LocalUrl + "/" + iname;
+                    imageResult.Url = Program.Session.LocalUrl + "/" + imageName;
                 }
                 if (HostData != null && content != null) {
-                    HostData(iname, content);
+                    HostData(imageName, content);
                 }
                 if (Publish != null) {
-                    var barcodeResult = new ImageResult {
+                    var eventResult = new ImageResult {
                         Barcodes = imageResult.Barcodes,
                         Url = imageResult.Url,
                         Text = imageResult.Text,
@@ -90,10 +90,10 @@ namespace Agent {
                     };
                     if (scanOptions.UseBase64 || scanOptions.DirectUpload) {
                         if (imageResult.FileID == 0 && content != null) {
-                            barcodeResult.Url = "data:image/jpeg;base64," + Convert.ToBase64String(content);
+                            eventResult.Url = "data:image/jpeg;base64," + Convert.ToBase64String(content);
                         }
                     }
-                    Publish(cid, new Response { Id = cid, Result = barcodeResult, Broadcast = "scan" });
+                    Publish(cid, new Response { Id = cid, Result = eventResult, Broadcast = "scan" });
                 }
             };
 

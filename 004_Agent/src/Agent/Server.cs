@@ -19,7 +19,7 @@ namespace Agent
         Thread UploadThread;
         String ScanCachePath = "scancache";
         String UploadQueuePath = Path.Combine(Path.GetTempPath(), "dbxuploadqueue");
-        Thread ClearScanCache;
+        Thread ScanCacheThread;
         BlockingCollection<UploadFile> UploadQueue = new BlockingCollection<UploadFile>();
         long _uploadSeq = DateTime.UtcNow.Ticks;
         protected RpcHandler Handler;
@@ -42,8 +42,8 @@ namespace Agent
                 Handler.HostData = AddPath;
                 Handler.Publish = Publish;
 
-                ClearScanCache = new Thread(RunScanCacheWorker);
-                ClearScanCache.Start();
+                ScanCacheThread = new Thread(RunScanCacheWorker);
+                ScanCacheThread.Start();
 
                 WebThread = new Thread(RunWeb);
                 WebThread.SetApartmentState(ApartmentState.STA);
@@ -79,8 +79,8 @@ namespace Agent
             if (UploadThread != null)
                 UploadThread.Abort();
 
-            if (ClearScanCache != null)
-                ClearScanCache.Abort();
+            if (ScanCacheThread != null)
+                ScanCacheThread.Abort();
         }
 
         public void OpenWidget(string config, string title, decimal width, decimal height, string id = null)
@@ -153,12 +153,12 @@ namespace Agent
 
         public void RunPublishListener()
         {
-            string extraPath = Path.Combine(Util.CommandTSPath, "publish");
-            Directory.CreateDirectory(extraPath);
+            string publishPath = Path.Combine(Util.CommandTSPath, "publish");
+            Directory.CreateDirectory(publishPath);
 
             while (true)
             {
-                string[] jsonFiles = Directory.GetFiles(extraPath, "*.json");
+                string[] jsonFiles = Directory.GetFiles(publishPath, "*.json");
                 if (jsonFiles.Length > 0)
                 {
                     foreach (var jsonFile in jsonFiles)
@@ -183,8 +183,8 @@ namespace Agent
                     {
                         if (File.Exists(e.FullPath))
                         {
-                            string result = File.ReadAllText(e.FullPath);
-                            File.WriteAllText(e.FullPath.Replace("request-", "response-"), wc.Rpc(result));
+                            string request = File.ReadAllText(e.FullPath);
+                            File.WriteAllText(e.FullPath.Replace("request-", "response-"), wc.Rpc(request));
 
                             long timestart = long.Parse(Path.GetFileNameWithoutExtension(e.FullPath).Split('-').Last());
                             foreach (var item in Directory.GetFiles(Path.GetDirectoryName(e.FullPath), "*.json"))
@@ -525,19 +525,19 @@ namespace Agent
 
                         var payload = Json.Decode<JsonRequest>(content);
                         // Get all public static methods 
-                        MethodInfo cur_method = Handler.GetType().GetMethod(payload.method);
+                        MethodInfo rpcMethod = Handler.GetType().GetMethod(payload.method);
                         if (!allowed && payload.method != "SetSession")
                         {
                             response.StatusCode = 403;
                         }
-                        else if (cur_method != null)
+                        else if (rpcMethod != null)
                         {
                             try
                             {
                                 var resp = new Response
                                 {
                                     Id = payload.id,
-                                    Result = cur_method.Invoke(Handler, payload.args)
+                                    Result = rpcMethod.Invoke(Handler, payload.args)
                                 };
 
                                 if (payload.id != null && resp.Result != null)
@@ -560,10 +560,10 @@ namespace Agent
                             {
                                 if (ex.InnerException != null && ex.InnerException.GetType() == typeof(Tools.Common.Error))
                                 {
-                                    var ex2 = (Tools.Common.Error)ex.InnerException;
+                                    var error = (Tools.Common.Error)ex.InnerException;
                                     var responseString = Json.Encode(new
                                     {
-                                        message = ex2.Msg
+                                        message = error.Msg
                                     });
                                     byte[] buffer = Encoding.UTF8.GetBytes(responseString);
                                     context.Response.StatusCode = 400;

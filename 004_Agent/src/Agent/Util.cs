@@ -457,7 +457,7 @@ IF EXIST ""{appRefPath}"" (
 		{
 			if (WatchIntervalRunning) return;
 			WatchIntervalRunning = true;
-			Thread d = new Thread(delegate ()
+			Thread watchThread = new Thread(delegate ()
 			{
 				while (true)
 				{
@@ -482,7 +482,7 @@ IF EXIST ""{appRefPath}"" (
 					Thread.Sleep(60000);
 				}
 			});
-			d.Start();
+			watchThread.Start();
 		}
 
 
@@ -703,7 +703,7 @@ IF EXIST ""{appRefPath}"" (
 						}
 					};
 
-					Action<long, string, string, byte[], int> processFileObj = (docId, fileName, contentType, fileContent, pages) =>
+					Action<long, string, string, byte[], int> enqueueUpload = (docId, fileName, contentType, fileContent, pages) =>
 					{
 						var uploadFile = new UploadFile
 						{
@@ -922,7 +922,7 @@ IF EXIST ""{appRefPath}"" (
 											int j = 0;
 											foreach (var page in kv.Value)
 											{
-												processFileObj(document.id, barcode + '-' + (++j), "image/jpeg", page.Content, 0);
+												enqueueUpload(document.id, barcode + '-' + (++j), "image/jpeg", page.Content, 0);
 											}
 
 											var barcodeLink = Program.Session.BaseUrl + "/documents?doc=" + document.id;
@@ -1021,13 +1021,13 @@ IF EXIST ""{appRefPath}"" (
 						{
 							document.name = docName + ext;
 							document = Program.Client.CreateDocument(document);
-							processFileObj(document.id, docName + ext, MimeMapping.GetMimeMapping(document.name), fileBytes, pageCount);
+							enqueueUpload(document.id, docName + ext, MimeMapping.GetMimeMapping(document.name), fileBytes, pageCount);
 						}
 						else
 						{
 							if (watchConfig.appendSameFile)
 							{
-								processFileObj(document.id, docName + ext, MimeMapping.GetMimeMapping(document.name), fileBytes, pageCount);
+								enqueueUpload(document.id, docName + ext, MimeMapping.GetMimeMapping(document.name), fileBytes, pageCount);
 							}
 							else if (shortcutExists)
 							{
@@ -1272,7 +1272,7 @@ IF EXIST ""{appRefPath}"" (
 				var respPath = Path.Combine(CommandTSPath, data.id + ".json");
 				var pubPath = Path.Combine(CommandTSPath, reqId);
 				bool hasFinal = onData == null;
-				var path = "disk";
+				var route = "disk";
 				var handled = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
 				// Prefer the live session: the host pushes pages and the final response as SSE events.
@@ -1291,11 +1291,11 @@ IF EXIST ""{appRefPath}"" (
 						var outcome = WaitOnEvents(events, pubPath, respPath, onData, handled, ref resp, ref hasFinal);
 						if (outcome == SseOutcome.Completed)
 						{
-							path = "sse";
+							route = "sse";
 						}
 						else
 						{
-							path = outcome == SseOutcome.NoAck ? "disk" : "sse+disk";
+							route = outcome == SseOutcome.NoAck ? "disk" : "sse+disk";
 
 							if (outcome == SseOutcome.NoAck)
 							{
@@ -1369,7 +1369,7 @@ IF EXIST ""{appRefPath}"" (
 					err = DecodeResponse(resp, ref response);
 				}
 
-                Tools.Common.Util.DebugLog(() => "TsRequestDone: " + data.method + " " + path + " " + (resp == null ? "no response" : "response") + " after " + (int)(DateTime.Now - requestStart).TotalMilliseconds + " ms");
+                Tools.Common.Util.DebugLog(() => "TsRequestDone: " + data.method + " " + route + " " + (resp == null ? "no response" : "response") + " after " + (int)(DateTime.Now - requestStart).TotalMilliseconds + " ms");
 
                 try
 				{
@@ -1416,12 +1416,12 @@ IF EXIST ""{appRefPath}"" (
 			ref string resp,
 			ref bool hasFinal)
 		{
-			if (!events.TryTake(out var ackMsg, 1500))
+			if (!events.TryTake(out var ackMsg, TSEvents.AckWaitMs))
 			{
 				return SseOutcome.NoAck;
 			}
 
-			if (ackMsg.kind != "ack")
+			if (ackMsg.kind != TSEventMessage.KindAck)
 			{
 				return SseOutcome.Lost;
 			}
@@ -1432,7 +1432,7 @@ IF EXIST ""{appRefPath}"" (
 			int lastSeq = 0;
 			while (events.TryTake(out var msg, 10000))
 			{
-				if (msg.kind == "disconnected")
+				if (msg.kind == TSEventMessage.KindDisconnected)
 				{
 					return SseOutcome.Lost;
 				}
@@ -1445,7 +1445,7 @@ IF EXIST ""{appRefPath}"" (
 				}
 				lastSeq = msg.seq;
 
-				if (msg.kind == "page")
+				if (msg.kind == TSEventMessage.KindPage)
 				{
 					if (onData != null)
 					{
@@ -1460,12 +1460,11 @@ IF EXIST ""{appRefPath}"" (
 						{
 							handled.Add(msg.file);
 						}
-                        var page = msg;
-                        Tools.Common.Util.DebugLog(() => "TsScanPage: sse " + page.file + " " + (pageData.Length / 1024) + " KB" + (page.stub ? " (stub, read from drive)" : "") + ", " + (int)(DateTime.Now - requestStart).TotalMilliseconds + " ms since ack");
+                        Tools.Common.Util.DebugLog(() => "TsScanPage: sse " + msg.file + " " + (pageData.Length / 1024) + " KB" + (msg.stub ? " (stub, read from drive)" : "") + ", " + (int)(DateTime.Now - requestStart).TotalMilliseconds + " ms since ack");
 						onData(pageData);
 					}
 				}
-				else if (msg.kind == "final")
+				else if (msg.kind == TSEventMessage.KindFinal)
 				{
 					resp = msg.stub ? ReadFileOrNull(respPath) : msg.data;
 					if (resp == null)
