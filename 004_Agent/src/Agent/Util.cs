@@ -93,9 +93,9 @@ namespace Agent
 					}
 				}
 
-				Byte nbyte = enc.GetBytes("\n")[0];
+				Byte newLine = enc.GetBytes("\n")[0];
 
-				FileData rdata = new FileData();
+				FileData fileData = new FileData();
 
 				// Skip four lines (Boundary, Content-Disposition, Content-Type, and a blank)
 				for (Int32 i = 0; i < 4; i++)
@@ -107,12 +107,12 @@ namespace Agent
 							throw new Exception("Preamble not Found.");
 						}
 
-						Int32 newLineAt = startPos;
+						Int32 lineStart = startPos;
 
-						startPos = Array.IndexOf(buffer, nbyte, startPos, len - startPos);
+						startPos = Array.IndexOf(buffer, newLine, startPos, len - startPos);
 						Byte[] headerBuff = new Byte[1024];
 
-						Array.Copy(buffer, newLineAt, headerBuff, 0, (startPos >= 0 ? startPos : len) - newLineAt);
+						Array.Copy(buffer, lineStart, headerBuff, 0, (startPos >= 0 ? startPos : len) - lineStart);
 						var header = Encoding.UTF8.GetString(headerBuff);
 
 						if (header.StartsWith("Content-Disposition:"))
@@ -120,7 +120,7 @@ namespace Agent
 							var filenameMatch = Regex.Match(header, "filename=\"([^\"]+)\"");
 							if (filenameMatch.Success)
 							{
-								rdata.Name = filenameMatch.Groups[1].Value;
+								fileData.Name = filenameMatch.Groups[1].Value;
 							}
 						}
 						else if (header.StartsWith("Content-Type:"))
@@ -128,7 +128,7 @@ namespace Agent
 							var typeMatch = Regex.Match(header, "Content-Type: ([^\r]+)\r");
 							if (typeMatch.Success)
 							{
-								rdata.ContentType = typeMatch.Groups[1].Value;
+								fileData.ContentType = typeMatch.Groups[1].Value;
 							}
 						}
 
@@ -140,7 +140,7 @@ namespace Agent
 						else
 						{
 							// the line goes on in the next read: keep what came of it
-							len = ReadOn(input, buffer, newLineAt, len);
+							len = ReadOn(input, buffer, lineStart, len);
 							startPos = 0;
 						}
 					}
@@ -172,8 +172,8 @@ namespace Agent
 					}
 				}
 
-				rdata.Content = output.ToArray();
-				return rdata;
+				fileData.Content = output.ToArray();
+				return fileData;
 			}
 		}
 
