@@ -31,8 +31,7 @@ namespace Tools.Common
             byte[] encBytes = Convert.FromBase64String(text);
             ICryptoTransform ct = des.CreateDecryptor(key, iv);
             byte[] plainTxt = ct.TransformFinalBlock(encBytes, 0, encBytes.Length);
-            string decoded = Encoding.Unicode.GetString(plainTxt);
-            return decoded;
+            return Encoding.Unicode.GetString(plainTxt);
         }
     }
 

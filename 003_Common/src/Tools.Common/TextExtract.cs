@@ -131,7 +131,7 @@ namespace Tools.Common
         }
         public static Extracted FromBitmap(Bitmap image)
         {
-            var StartTime = DateTime.UtcNow;
+            var startTime = DateTime.UtcNow;
             Extracted extracted = new Extracted { };
             using (var pixImage = Tesseract.PixConverter.ToPix(image))
             {
@@ -144,7 +144,7 @@ namespace Tools.Common
                 }
             }
 
-            TELVEROUtil.Telemetry.Track(Util.OrgId, "ocr_speed", (DateTime.UtcNow - StartTime).TotalMilliseconds);
+            TELVEROUtil.Telemetry.Track(Util.OrgId, "ocr_speed", (DateTime.UtcNow - startTime).TotalMilliseconds);
             return (extracted);
         }
         static Regex TokenRe = new Regex(@"[^a-zA-Z0-9,:/\\\.\(\)-]");
