@@ -123,7 +123,7 @@ namespace BribeMex {
 
 		public bool InitResellerToken(string resellerCode, string orgCode, string userCode, string password) {
 
-			var token = this.Request<AuthReseller>("POST", "resellerauth", new {
+			var auth = this.Request<AuthReseller>("POST", "resellerauth", new {
 				code = resellerCode,
 				org = orgCode,
 				user = userCode,
@@ -131,8 +131,8 @@ namespace BribeMex {
 				device = this.UserAgent,
 				hours = 24
 			});
-			this.Token = token.token;
-			this.OrgId = token.org;
+			this.Token = auth.token;
+			this.OrgId = auth.org;
 
 			return true;
 		}
@@ -151,8 +151,8 @@ namespace BribeMex {
 					request.Headers.Add("x-ms-blob-type", "BlockBlob");
 				}
 				try {
-					using (var streamWriter = request.GetRequestStream()) {
-						streamWriter.Write(content, 0, content.Length);
+					using (var requestStream = request.GetRequestStream()) {
+						requestStream.Write(content, 0, content.Length);
 					}
 					using (request.GetResponse()) {
 					}
@@ -191,9 +191,9 @@ namespace BribeMex {
 				}
 				catch (System.Exception) { }
 			}
-			var ts = DateTime.UtcNow;
+			var startTime = DateTime.UtcNow;
 			this.PutFile(upFile.url, contentType, content);
-			TELVEROUtil.Telemetry.Track(this.OrgId, "upload_speed", TELVEROUtil.Telemetry.UploadSpeed(content.Length, ts, DateTime.UtcNow));
+			TELVEROUtil.Telemetry.Track(this.OrgId, "upload_speed", TELVEROUtil.Telemetry.UploadSpeed(content.Length, startTime, DateTime.UtcNow));
 			return this.Request<API.File>("POST", "files", new API.File() {
 				name = name,
 				content_type = contentType,

@@ -86,11 +86,11 @@ namespace BribeMex
                 }
                 catch (WebException e)
                 {
-                    using (var errStream = e.Response)
+                    using (var errResponse = e.Response)
                     {
                         string error = null;
-                        HttpWebResponse r = (HttpWebResponse)errStream;
-                        using (var err = errStream.GetResponseStream())
+                        HttpWebResponse r = (HttpWebResponse)errResponse;
+                        using (var err = errResponse.GetResponseStream())
                         {
                             using (var reader = new StreamReader(err))
                             {

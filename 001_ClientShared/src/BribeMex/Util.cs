@@ -169,9 +169,9 @@ namespace BribeMex
             req.Timeout = (timeoutMins * 60 * 1000);
             HttpWebResponse response = (HttpWebResponse)req.GetResponse();
 
-            using (FileStream FS = File.OpenWrite(filename))
+            using (FileStream fileStream = File.OpenWrite(filename))
             {
-                response.GetResponseStream().CopyTo(FS);
+                response.GetResponseStream().CopyTo(fileStream);
             }
         }
 

@@ -546,8 +546,7 @@ namespace ZalveTec {
     }
 
     public string CurrentUser() {
-      var value = Client.CurrentUser();
-      return Json.Encode(value);
+      return Json.Encode(Client.CurrentUser());
     }
   }
 }
