@@ -18,8 +18,8 @@ namespace Scan
 {
 	public class TSClient
 	{
-		private static IntPtr Channel;
-		private static int OpenChannel = 0;
+		private static IntPtr InitHandle;
+		private static int OpenHandle = 0;
 		private static WtsApi32.ChannelEntryPoints entryPoints;
 		private const string ChannelName = "DBLX";
 		static WtsApi32.ChannelInitEventDelegate channelInitEventDelegate = new WtsApi32.ChannelInitEventDelegate(VirtualChannelInitEventProc);
@@ -84,7 +84,7 @@ namespace Scan
 				channelDefs[0] = new WtsApi32.ChannelDef();
 				entryPoints = entry;
 				channelDefs[0].name = ChannelName;
-				var rc = entryPoints.VirtualChannelInit.Invoke(ref Channel, channelDefs, 1, 1, channelInitEventDelegate);
+				var rc = entryPoints.VirtualChannelInit.Invoke(ref InitHandle, channelDefs, 1, 1, channelInitEventDelegate);
 				if (rc != WtsApi32.ChannelReturnCodes.Ok)
 				{
 					Log("INFO", "VirtualChannelInit: error " + rc.ToString());
@@ -104,7 +104,7 @@ namespace Scan
 			switch (Event)
 			{
 				case WtsApi32.ChannelEvents.Connected:
-					var rc = entryPoints.VirtualChannelOpen.Invoke(initHandle, ref OpenChannel, ChannelName, channelOpenEventDelegate);
+					var rc = entryPoints.VirtualChannelOpen.Invoke(initHandle, ref OpenHandle, ChannelName, channelOpenEventDelegate);
 					if (rc != WtsApi32.ChannelReturnCodes.Ok)
 						Log("WARN", "VirtualChannelOpen: error " + rc.ToString());
 					break;
@@ -244,8 +244,7 @@ namespace Scan
 					}
 					else if (req.method == "OpenWeb")
 					{
-						var url = "https://api.bribemex.com";
-						url = OpenWebUrl.Build(req.args, url);
+						var url = OpenWebUrl.Build(req.args, "https://api.bribemex.com");
 						Open(url);
 						StartWebScanAgent();
 						writeResponse("OK");

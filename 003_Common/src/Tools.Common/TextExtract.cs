@@ -46,16 +46,16 @@ namespace Tools.Common
         }
         public static List<string> Tokenizer(string text)
         {
-            var titles = Regex.Replace(text, @"[^\u0000-\u007F]+", string.Empty).Split(new char[] { ' ', '?', '\n', '|', '[', ']' }, StringSplitOptions.RemoveEmptyEntries);
+            var tokens = Regex.Replace(text, @"[^\u0000-\u007F]+", string.Empty).Split(new char[] { ' ', '?', '\n', '|', '[', ']' }, StringSplitOptions.RemoveEmptyEntries);
             var words = new List<string>();
-            var wd = new Dictionary<string, bool>();
-            foreach (var w in titles)
+            var seen = new Dictionary<string, bool>();
+            foreach (var w in tokens)
             {
-                var ww = CleanToken(w);
-                if (ww.Length > 0 && !wd.ContainsKey(ww))
+                var token = CleanToken(w);
+                if (token.Length > 0 && !seen.ContainsKey(token))
                 {
-                    words.Add(ww);
-                    wd[ww] = true; // Distinct
+                    words.Add(token);
+                    seen[token] = true; // Distinct
                 }
             }
             return (words);

@@ -540,15 +540,15 @@ namespace Tools.Common
             return result;
         }
 
-        static void RotateImage(double n, Bitmap bmp)
+        static void RotateImage(double angle, Bitmap bmp)
         {
-            if (n < 350)
+            if (angle < 350)
             {
-                if (n >= 250)
+                if (angle >= 250)
                     bmp.RotateFlip(RotateFlipType.Rotate270FlipNone);
-                else if (n >= 150)
+                else if (angle >= 150)
                     bmp.RotateFlip(RotateFlipType.Rotate180FlipNone);
-                else if (n >= 50)
+                else if (angle >= 50)
                     bmp.RotateFlip(RotateFlipType.Rotate90FlipNone);
             }
         }
@@ -637,8 +637,8 @@ namespace Tools.Common
         }
         public static unsafe double GetStdDev(Bitmap b)
         {
-            double rTotal = 0;
-            double rSqSum = 0;
+            double rgbTotal = 0;
+            double rgbSqSum = 0;
             int count = 0;
             double stdDev = 0;
 
@@ -655,12 +655,12 @@ namespace Tools.Common
                     byte green = p[1];
                     byte red = p[2];
                     var rgb = Color.FromArgb(0, red, green, blue).ToArgb();
-                    rTotal += rgb;
+                    rgbTotal += rgb;
 
-                    var rMean = rTotal / count;
-                    rSqSum += Math.Pow(rgb - rMean, 2);
+                    var rgbMean = rgbTotal / count;
+                    rgbSqSum += Math.Pow(rgb - rgbMean, 2);
 
-                    stdDev = Math.Sqrt(rSqSum / count);
+                    stdDev = Math.Sqrt(rgbSqSum / count);
 
                     p += 3;
                 }
