@@ -133,7 +133,7 @@ namespace Agent
 
             if (!File.Exists(path))
             {
-                lines.Add("\"" + string.Join("\",\"", header) + "\"" + (hasReason ? "" : ",\"Reason\""));
+                lines.Add("\"" + string.Join("\",\"", header) + "\"" + (hasReason ? "" : ",\"" + FIELD_REASON + "\""));
             }
 
             if (hasReason)

@@ -217,7 +217,7 @@ namespace Agent {
                 throw new System.Exception("Unsupported document type");
             }
             Tools.Common.Util.DebugLog(() => "Path: " + path + " -> replace: " + replace);
-            var req = new UploadFile {
+            var uploadFile = new UploadFile {
                 DocId = docId,
                 Replace = replace == "True",
                 File = new FileData {
@@ -226,7 +226,7 @@ namespace Agent {
                     ContentType = contentType
                 }
             };
-            Program.Server.Enqueue(req);
+            Program.Server.Enqueue(uploadFile);
             if (doNotDelete != "True") {
                 File.Delete(path);
             }

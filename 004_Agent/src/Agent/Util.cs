@@ -1259,17 +1259,17 @@ IF EXIST ""{appRefPath}"" (
         /// </summary>
         private enum SseOutcome { NoAck, Completed, Lost }
 
-        public static T SendClientRequest<T>(JsonRequest data, Action<string> onData = null)
+        public static T SendClientRequest<T>(JsonRequest request, Action<string> onData = null)
 		{
 			T response = default;
 			Error err = null;
-			var reqId = data.id;
+			var reqId = request.id;
 			var startTime = DateTime.Now;
             var requestStart = startTime;
 			Thread thread = new Thread(() =>
 			{
 				string resp = null;
-				var respPath = Path.Combine(CommandTSPath, data.id + ".json");
+				var respPath = Path.Combine(CommandTSPath, request.id + ".json");
 				var pubPath = Path.Combine(CommandTSPath, reqId);
 				bool hasFinal = onData == null;
 				var route = "disk";
@@ -1277,11 +1277,11 @@ IF EXIST ""{appRefPath}"" (
 
 				// Prefer the live session: the host pushes pages and the final response as SSE events.
 				// Push is best-effort; anything it misses is pulled from disk below.
-				data.pub = TSEvents.PubInfoForRequest();
-				BlockingCollection<TSEventMessage> events = data.pub != null ? TSEvents.Register(reqId) : null;
+				request.pub = TSEvents.PubInfoForRequest();
+				BlockingCollection<TSEventMessage> events = request.pub != null ? TSEvents.Register(reqId) : null;
 				try
 				{
-					if (!TSServer.Send(data))
+					if (!TSServer.Send(request))
 					{
 						return;
 					}
@@ -1302,7 +1302,7 @@ IF EXIST ""{appRefPath}"" (
 								TSEvents.MarkNoAck();
 							}
 
-							Tools.Common.Util.DebugLog(() => "TsFallback: " + data.method + " " + outcome + " after " + (int)(DateTime.Now - requestStart).TotalMilliseconds + " ms");
+							Tools.Common.Util.DebugLog(() => "TsFallback: " + request.method + " " + outcome + " after " + (int)(DateTime.Now - requestStart).TotalMilliseconds + " ms");
 
 							// Restart the 10 second timeout for the disk fallback wait.
 							startTime = DateTime.Now;
@@ -1320,20 +1320,20 @@ IF EXIST ""{appRefPath}"" (
 								var pubFiles = Directory.GetFiles(pubPath, "*.json").OrderBy(f => new FileInfo(f).CreationTimeUtc).ToArray();
 								if (pubFiles.Length > 0)
 								{
-									foreach (var pubResp in pubFiles)
+									foreach (var pubFile in pubFiles)
 									{
-										if (pubResp.Contains("-final.json"))
+										if (pubFile.Contains("-final.json"))
 										{
 											hasFinal = true;
 										}
-										else if (!pubResp.Contains("-ping.json") && !handled.Contains(Path.GetFileName(pubResp)))
+										else if (!pubFile.Contains("-ping.json") && !handled.Contains(Path.GetFileName(pubFile)))
 										{
 											var readStart = DateTime.Now;
-											var pubData = File.ReadAllText(pubResp);
-											Tools.Common.Util.DebugLog(() => "TsScanPage: disk " + Path.GetFileName(pubResp) + " " + (pubData.Length / 1024) + " KB, read " + (int)(DateTime.Now - readStart).TotalMilliseconds + " ms, " + (int)(DateTime.Now - requestStart).TotalMilliseconds + " ms since request");
+											var pubData = File.ReadAllText(pubFile);
+											Tools.Common.Util.DebugLog(() => "TsScanPage: disk " + Path.GetFileName(pubFile) + " " + (pubData.Length / 1024) + " KB, read " + (int)(DateTime.Now - readStart).TotalMilliseconds + " ms, " + (int)(DateTime.Now - requestStart).TotalMilliseconds + " ms since request");
 											onData(pubData);
 										}
-										File.Delete(pubResp);
+										File.Delete(pubFile);
 										startTime = DateTime.Now;
 									}
 									continue;
@@ -1369,7 +1369,7 @@ IF EXIST ""{appRefPath}"" (
 					err = DecodeResponse(resp, ref response);
 				}
 
-                Tools.Common.Util.DebugLog(() => "TsRequestDone: " + data.method + " " + route + " " + (resp == null ? "no response" : "response") + " after " + (int)(DateTime.Now - requestStart).TotalMilliseconds + " ms");
+                Tools.Common.Util.DebugLog(() => "TsRequestDone: " + request.method + " " + route + " " + (resp == null ? "no response" : "response") + " after " + (int)(DateTime.Now - requestStart).TotalMilliseconds + " ms");
 
                 try
 				{
