@@ -161,6 +161,7 @@ namespace BribeMex {
 					var response = ex.Response as HttpWebResponse;
 					if (response == null || response.StatusCode == HttpStatusCode.RequestTimeout || response.StatusCode == (HttpStatusCode)429 || response.StatusCode == HttpStatusCode.InternalServerError || response.StatusCode == HttpStatusCode.BadGateway || response.StatusCode  == HttpStatusCode.ServiceUnavailable || response.StatusCode == HttpStatusCode.GatewayTimeout) {
 						if (++retriesAttempt<=retriesMax) {
+							response?.Close();
 							Thread.Sleep((int)(Math.Pow(2, retriesAttempt) * 500) + random.Next(0, 500));
 							continue;
 						}
@@ -240,7 +241,7 @@ namespace BribeMex {
 			for (int i = 0; i < parts.Length; i++) {
 				string part = parts[i];
 				string filter = ((!string.IsNullOrEmpty(code)) && (i == parts.Length - 1) ? "code:s:" + code : "name:i:" + part) + "|parent:n:" + (currentFolder == null ? 0 : currentFolder.id);
-				var folders = this.Request<List<Folder>>("GET", "folders?filter=" + filter, null);
+				var folders = this.Request<List<Folder>>("GET", "folders?filter=" + Uri.EscapeDataString(filter), null);
 				if (folders.result.Count == 0) {
 					currentFolder = this.Request<Folder>("POST", "folders", new { name = part, code = i == parts.Length - 1 ? code : null, parent = currentFolder!=null?currentFolder.id:0 });
 				} else {

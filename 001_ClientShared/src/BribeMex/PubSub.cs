@@ -44,8 +44,8 @@ namespace BribeMex
                                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(new Uri("https://" + this.ProjectId + ".firebaseio.com/notify/" + topic + ".json"));
                                 request.Accept = "text/event-stream";
 
-                                Stream resStream = request.GetResponse().GetResponseStream();
-                                ReadStreamForever(topic, resStream, onMessage);
+                                using (Stream resStream = request.GetResponse().GetResponseStream())
+                                    ReadStreamForever(topic, resStream, onMessage);
                                 break;
                             }
                             catch (Exception)
@@ -84,7 +84,7 @@ namespace BribeMex
                         return stream.ReadToEnd() == "OK";
                     }
                 }
-                catch (WebException e)
+                catch (WebException e) when (e.Response != null)
                 {
                     using (var errResponse = e.Response)
                     {

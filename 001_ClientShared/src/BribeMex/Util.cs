@@ -104,7 +104,7 @@ namespace BribeMex
         {
             if (string.IsNullOrEmpty(text)) return;
 
-            string log_text = DateTime.Now.ToString("yyyy-MM-dd HH:mm:s") + " " + type.ToUpper() + " " + text;
+            string log_text = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + type.ToUpper() + " " + text;
             if (!string.IsNullOrEmpty(LogPath))
             {
                 File.AppendAllText(LogPath, log_text + "\r\n");
@@ -167,9 +167,8 @@ namespace BribeMex
         {
             HttpWebRequest req = (HttpWebRequest)HttpWebRequest.Create(url);
             req.Timeout = (timeoutMins * 60 * 1000);
-            HttpWebResponse response = (HttpWebResponse)req.GetResponse();
-
-            using (FileStream fileStream = File.OpenWrite(filename))
+            using (HttpWebResponse response = (HttpWebResponse)req.GetResponse())
+            using (FileStream fileStream = File.Create(filename))
             {
                 response.GetResponseStream().CopyTo(fileStream);
             }
@@ -258,7 +257,7 @@ namespace BribeMex
         {
             using (MD5 md5Hash = MD5.Create())
             {
-                byte[] data = md5Hash.ComputeHash(UTF8Encoding.ASCII.GetBytes(input));
+                byte[] data = md5Hash.ComputeHash(UTF8Encoding.UTF8.GetBytes(input));
 
                 StringBuilder sb = new StringBuilder();
 
@@ -282,7 +281,7 @@ namespace BribeMex
                 {
                     request.Method = "POST";
                     request.ServicePoint.Expect100Continue = false;
-                    request.Timeout = 20000;
+                    request.Timeout = timeout;
                     request.ContentType = "application/json";
 
                     using (var stream = new StreamWriter(request.GetRequestStream()))
@@ -292,7 +291,9 @@ namespace BribeMex
                 }
 
 
-                var responseString = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream()).ReadToEnd();
+                string responseString;
+                using (var reader = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream()))
+                    responseString = reader.ReadToEnd();
                 if (string.IsNullOrEmpty(responseString)) return null;
                 var jsonRes = Json.Decode<JsonResponse>(responseString);
 

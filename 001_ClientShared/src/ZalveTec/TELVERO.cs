@@ -233,7 +233,9 @@ namespace ZalveTec {
             var req = new JsonRequest();
             req.method = "UploadDocument";
             req.args = new object[] { doc.id.ToString(), Path, Replace.ToString(), DoNotDelete.ToString() };
-            RunServer(req);
+            var error = RunServer(req);
+            if (error != null)
+              throw new Exception(error);
           }
           else {
             if (Replace)
@@ -397,8 +399,9 @@ namespace ZalveTec {
                   if (localVersion != remoteVersion) {
                     if (!File.Exists(zipVersionPath) || File.ReadAllText(zipVersionPath) != remoteVersion) {
                       File.Delete(zipPath);
-                      Util.DownloadFile(zipUrl, zipPath);
+                      Util.DownloadFile(zipUrl, zipPath + ".part"); // whole before extractZip can see it
                       File.WriteAllText(zipVersionPath, remoteVersion);
+                      File.Move(zipPath + ".part", zipPath);
                     }
                   }
                 }
@@ -459,7 +462,9 @@ namespace ZalveTec {
       var req = new JsonRequest();
       req.method = "OpenWidget";
       req.args = new object[] { Json.Encode(widget), title, width, height, widgetId };
-      RunServer(req);
+      var error = RunServer(req);
+      if (error != null)
+        throw new Exception(error);
     }
 
     private long GetStoreIdByCode() {

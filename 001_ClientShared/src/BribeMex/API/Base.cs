@@ -83,12 +83,17 @@ namespace BribeMex.API
         public string ToQuery()
         {
             var query = new System.Collections.Generic.List<string>();
-            if (!String.IsNullOrEmpty(this.query)) query.Add("q=" + this.query);
-            if (!String.IsNullOrEmpty(this.filter)) query.Add("filter=" + this.filter);
-            if (!String.IsNullOrEmpty(this.cursor)) query.Add("cursor=" + this.cursor);
+            if (!String.IsNullOrEmpty(this.query)) query.Add("q=" + Escape(this.query));
+            if (!String.IsNullOrEmpty(this.filter)) query.Add("filter=" + Escape(this.filter));
+            if (!String.IsNullOrEmpty(this.cursor)) query.Add("cursor=" + Escape(this.cursor));
             if (this.limit > 0) query.Add("limit=" + this.limit.ToString());
 
             return String.Join("&", query);
+        }
+
+        static string Escape(string value)
+        {
+            return Uri.EscapeDataString(value).Replace("%3A", ":").Replace("%7C", "|"); // the filter's separators stay as they are
         }
     }
 }
