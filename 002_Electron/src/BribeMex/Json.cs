@@ -408,7 +408,7 @@ namespace BribeMex
     }
 
     Regex _number = new Regex(@"(-?([1-9]\d*|0)(\.\d+)?([eE][\+\-]?\d+)?)");
-    Regex _numberOrDecimalFunction = new Regex(@"Decimal\([\'""](-?([1-9]\d*|0)(\.\d+)?([eE][\+\-]?\d+)?)[\'""]\)");
+    Regex _numberOrDecimalFunction = new Regex(@"(?<f>Decimal\([\'""])?(-?([1-9]\d*|0)(\.\d+)?([eE][\+\-]?\d+)?)(?(f)[\'""]\))");
     public decimal ParseNumber()
     {
       if (Options.HasFlag(OptionsEnum.AllowCast) && NextChar() == '\"')
@@ -648,7 +648,7 @@ namespace BribeMex
 
       if (t == typeof(char)) { WriteString(((char)obj).ToString()); return; }
 
-      if (t.IsEnum) { if (Options.HasFlag(OptionsEnum.EnumAsNumber)) WriteNumber((int)obj); else WriteString(obj.ToString()); return; }
+      if (t.IsEnum) { if (Options.HasFlag(OptionsEnum.EnumAsNumber)) WriteNumber(Convert.ToDecimal(obj)); else WriteString(obj.ToString()); return; }
 
       if (t == typeof(DateTime)) { WriteDateTime((DateTime)obj); return; }
 
@@ -672,9 +672,9 @@ namespace BribeMex
 
       if (t == typeof(nuint)) { WriteNumber((ulong)(nuint)obj); return; }
 
-      if (t == typeof(float)) { WriteNumber((decimal)(float)obj); return; }
+      if (t == typeof(float)) { if (Math.Abs((float)obj) < 7.9e28) WriteNumber((decimal)(float)obj); else WriteBeyondDecimal((float)obj); return; }
 
-      if (t == typeof(double)) { WriteNumber((decimal)(double)obj); return; }
+      if (t == typeof(double)) { if (Math.Abs((double)obj) < 7.9e28) WriteNumber((decimal)(double)obj); else WriteBeyondDecimal((double)obj); return; }
 
       if (t == typeof(decimal)) { WriteNumber((decimal)obj); return; }
 
@@ -744,6 +744,7 @@ namespace BribeMex
 
         foreach (var p in obj.GetType().GetProperties().OrderBy(p => p.MetadataToken))
         {
+          var named = false;
           try
           { //some C# properties (ex. Type.GenericTypeArguments) may lead to exceptions; try/catch just in case
             var v = p.GetValue(obj, null);
@@ -753,9 +754,10 @@ namespace BribeMex
               continue;
             }
             WriteObjectProperty(p.Name);
+            named = true;
             WriteValue(v);
           }
-          catch { }
+          catch { if (named) throw; } // only the getter's errors pass
         }
 
         WriteObjectStop();
@@ -804,6 +806,13 @@ namespace BribeMex
     {
       WriteDelim(",");
       Append(d.ToString(CultureInfo.InvariantCulture));
+    }
+    void WriteBeyondDecimal(IFormattable n) // a float or double out of decimal's range
+    {
+      var d = Convert.ToDouble(n);
+      if (double.IsNaN(d) || double.IsInfinity(d)) { WriteNull(); return; } // JSON has neither
+      WriteDelim(",");
+      Append(n.ToString("R", CultureInfo.InvariantCulture));
     }
     public void WriteObjectStart()
     {

@@ -162,6 +162,7 @@ namespace ScanTwain
                     break;
                 }
             }
+            GC.KeepAlive(mutex);
             Environment.Exit(0);
         }
 
