@@ -94,6 +94,7 @@ namespace Scan
 			catch (Exception ex)
 			{
 				Log(ex);
+				return false;
 			}
 
 			return true;
@@ -186,11 +187,11 @@ namespace Scan
 									DebugLog(() => "TsClientRequest: " + msg);
 									ProcessMessage(msg);
 								}
-
-								MsgResult = null;
-								MsgSize = 0;
-								MsgType = null;
 							}
+
+							MsgResult = null;
+							MsgSize = 0;
+							MsgType = null;
 						}
 						else
 						{

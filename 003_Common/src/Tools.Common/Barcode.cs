@@ -24,10 +24,12 @@ namespace Tools.Common
                 .Select(t => typeof(DecodeType).GetField(t.Trim(), BindingFlags.Public | BindingFlags.Static | BindingFlags.IgnoreCase)?.GetValue(null) as DecodeType)
                 .Where(t => t != null).ToArray();
             if (decodeTypes.Length == 0) return new BarCodeResult[0];
+            Bitmap scaled = null;
             if (maxWidth > 0 && bmp.Width > maxWidth)
             {
-                bmp = new Bitmap(bmp, maxWidth.Value, (int)((long)bmp.Height * maxWidth.Value / bmp.Width));
+                bmp = scaled = new Bitmap(bmp, maxWidth.Value, (int)((long)bmp.Height * maxWidth.Value / bmp.Width));
             }
+            using (scaled)
             using (var reader = new BarCodeReader(bmp, decodeTypes))
             {
                 return reader.ReadBarCodes();

@@ -429,7 +429,8 @@ namespace Tools.Common
                 if (bmp == null) return null;
 
                 var stdSt = DateTime.UtcNow;
-                result.StdDev = (int)GetStdDev(new Bitmap(bmp, new Size(3, 3))) / 1000;
+                using (var sample = new Bitmap(bmp, new Size(3, 3)))
+                    result.StdDev = (int)GetStdDev(sample) / 1000;
                 if (!string.IsNullOrEmpty(Util.OrgId))
                 {
                     TELVEROUtil.Telemetry.Track(Util.OrgId, "blank_speed", (DateTime.UtcNow - stdSt).TotalMilliseconds);
@@ -481,6 +482,7 @@ namespace Tools.Common
                 bmp.Save(jpgStream, ImageFormat.Jpeg);
                 imageBytes = jpgStream.ToArray();
             }
+            bmp.Dispose();
 
             if (options.DirectUpload && !string.IsNullOrEmpty(options.Token))
             {
@@ -563,6 +565,7 @@ namespace Tools.Common
                 {
                     gfx.DrawImage(bmp, new Rectangle(0, 0, bmp.Width, bmp.Height));
                 }
+                bmp.Dispose();
                 bmp = bmp32Bit;
             }
             if (!autoCrop)
@@ -617,15 +620,18 @@ namespace Tools.Common
 
             if (left < right && top < bottom)
             {
-                bmp = bmp.Clone(new Rectangle(left, top, right - left, bottom - top), bmp.PixelFormat);
+                using (var uncropped = bmp)
+                    bmp = uncropped.Clone(new Rectangle(left, top, right - left, bottom - top), uncropped.PixelFormat);
                 var maxSz = MaxWidth(new Size(bmp.Width, bmp.Height), 1275 /* 8.5i 150dpi*/);
                 if (bmp.Width > maxSz.Width)
                 {
-                    bmp = new Bitmap(bmp, maxSz);
+                    using (var unresized = bmp)
+                        bmp = new Bitmap(unresized, maxSz);
                 }
                 return bmp;
             }
 
+            bmp.Dispose();
             return null;
         }
         static Size MaxWidth(Size src, int maxWidth)
@@ -642,7 +648,7 @@ namespace Tools.Common
             int count = 0;
             double stdDev = 0;
 
-            BitmapData bdata = b.LockBits(new Rectangle(0, 0, b.Width, b.Height), ImageLockMode.ReadOnly, b.PixelFormat);
+            BitmapData bdata = b.LockBits(new Rectangle(0, 0, b.Width, b.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb); // read as 3 bytes a pixel
             int stride = bdata.Stride;
             byte* p = (byte*)bdata.Scan0;
             int nOffset = stride - b.Width * 3;
@@ -811,7 +817,7 @@ namespace Tools.Common
                                         clientPipe.Close();
                                         cmd.CmdWait.Set();
                                     }
-                                    Util.DebugLog(() => "ScanTwainResponse(" + TwainResponse + ")");
+                                    Util.DebugLog(() => "ScanTwainResponse(" + cmd.Response + ")");
                                     break;
                                 }
                                 catch (Exception ex)
