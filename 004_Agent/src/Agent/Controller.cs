@@ -105,8 +105,13 @@ namespace Agent
                         var newVersion = Tools.Common.Util.CheckNewVersion(false);
                         if (newVersion != null)
                         {
-                            DownloadLatest.Text = "Install New Version (" + newVersion + ")";
-                            DownloadLatest.Visible = true;
+                            Action act = new Action(delegate ()
+                            {
+                                DownloadLatest.Text = "Install New Version (" + newVersion + ")";
+                                DownloadLatest.Visible = true;
+                            });
+                            if (AgentMenu.InvokeRequired) AgentMenu.Invoke(act);
+                            else act();
                         }
                     }
                     catch (Exception e)

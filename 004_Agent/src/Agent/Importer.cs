@@ -272,6 +272,7 @@ namespace Agent
                                 else
                                 {
                                     var overwritePages = false;
+                                    var errUpdate = false;
 
                                     if (doc != null)
                                     {
@@ -285,11 +286,12 @@ namespace Agent
                                         catch(Exception e)
                                         {
                                             AddFailed(header, data, "Failed to update document: " + e.Message);
+                                            errUpdate = true;
                                         }
 
                                         try
                                         {
-                                            overwritePages = doc.GetPages().files.Count == 0;
+                                            overwritePages = !errUpdate && doc.GetPages().files.Count == 0;
                                         }
                                         catch (Exception e)
                                         {

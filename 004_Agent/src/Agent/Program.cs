@@ -147,7 +147,7 @@ namespace Agent
 
                 ArgsPipe = null;
 
-                vars["payload"] = "--EXIT--";
+                vars["payload"] = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("--EXIT--"));
                 sendArgs();
             }
             catch (Exception e)

@@ -23,8 +23,8 @@ namespace Agent
         BlockingCollection<UploadFile> UploadQueue = new BlockingCollection<UploadFile>();
         long _uploadSeq = DateTime.UtcNow.Ticks;
         protected RpcHandler Handler;
-        Dictionary<string, ManualResetEvent> Subscribers = new Dictionary<string, ManualResetEvent>();
-        Dictionary<string, List<Response>> PublishData = new Dictionary<string, List<Response>>();
+        ConcurrentDictionary<string, ManualResetEvent> Subscribers = new ConcurrentDictionary<string, ManualResetEvent>();
+        ConcurrentDictionary<string, List<Response>> PublishData = new ConcurrentDictionary<string, List<Response>>();
         Dictionary<string, string> mimeTypeMappings = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase) {
             { ".bmp", "image/bmp" }
         };
@@ -90,7 +90,7 @@ namespace Agent
 
         protected void Publish(string cid, Response resp)
         {
-            if (Subscribers.ContainsKey(cid))
+            if (Subscribers.TryGetValue(cid, out var subscriber))
             {
                 lock (PublishData) {
                     if (!PublishData.ContainsKey(cid))
@@ -99,7 +99,7 @@ namespace Agent
                     PublishData[cid].Add(resp);
                 }
 
-                Subscribers[cid].Set();
+                subscriber.Set();
             }
         }
 
@@ -255,7 +255,16 @@ namespace Agent
                                 var context = httpListener.EndGetContext(ar);
                                 httpListener.BeginGetContext(onContext, null);
 
-                                Process(context); // process in the thread.
+                                try
+                                {
+                                    Process(context); // process in the thread.
+                                }
+                                catch
+                                {
+                                    context.Response.StatusCode = 500;
+                                    context.Response.OutputStream.Close();
+                                    throw;
+                                }
                             }
                             catch (Exception ex)
                             {
@@ -499,7 +508,7 @@ namespace Agent
                                 lock (Subscribers)
                                 {
                                     if (Subscribers.ContainsKey(cid)) {
-                                        Subscribers.Remove(cid);
+                                        Subscribers.TryRemove(cid, out _);
                                     }
                                 }
                                 break;

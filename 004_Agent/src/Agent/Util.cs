@@ -351,7 +351,7 @@ IF ERRORLEVEL 1 (
 start """" /B nginx.exe -c nginx.conf
 timeout /t 5 /nobreak > NUL
 :LOOP
-tasklist | find /i ""{0}"" > nul 2>&1
+tasklist /fi ""PID eq {0}"" | find ""{0}"" > nul 2>&1
 IF ERRORLEVEL 1 (
   GOTO CONTINUE
 ) ELSE (
@@ -514,8 +514,8 @@ IF EXIST ""{appRefPath}"" (
 		}
 
 
-		public static Dictionary<string, long> PathCache = new Dictionary<string, long>();
-		public static Dictionary<string, long> CodeCache = new Dictionary<string, long>();
+		public static ConcurrentDictionary<string, long> PathCache = new ConcurrentDictionary<string, long>();
+		public static ConcurrentDictionary<string, long> CodeCache = new ConcurrentDictionary<string, long>();
 		public static List<BribeMex.API.Store> Stores = null;
 		public static Dictionary<Regex, BribeMex.API.DocType> BarcodeFormatMap = new Dictionary<Regex, BribeMex.API.DocType>();
 		public static Dictionary<string, bool> WatchCache = new Dictionary<string, bool>();
@@ -1027,7 +1027,7 @@ IF EXIST ""{appRefPath}"" (
 						{
 							if (watchConfig.appendSameFile)
 							{
-								enqueueUpload(document.id, docName + ext, MimeMapping.GetMimeMapping(document.name), fileBytes, pageCount);
+								enqueueUpload(document.id, docName + ext, MimeMapping.GetMimeMapping(docName + ext), fileBytes, pageCount);
 							}
 							else if (shortcutExists)
 							{

@@ -42,7 +42,7 @@ namespace Agent
             {
                 foreach (var widget in Widgets.Values)
                 {
-                    widget.RunScript(script);
+                    widget?.RunScript(script);
                 }
             }
         }
@@ -54,9 +54,10 @@ namespace Agent
             {
                 if (widgetId != null && Widgets.TryGetValue(widgetId, out var open))
                 {
-                    open.BringForward();
+                    open?.BringForward();
                     return;
                 }
+                if (widgetId != null) Widgets[widgetId] = null; // taken until its window registers
             }
             var url = Scan.OpenWebUrl.Build(new object[] { Program.Session.OrgId, Program.Session.Token }, Program.Session.BaseUrl) + "&widget=" + Uri.EscapeDataString(config);
             var thread = new Thread(() => WidgetWindow.Run(this, url, title, width, height, widget => Register(widgetId, widget)));
