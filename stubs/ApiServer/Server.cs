@@ -119,7 +119,7 @@ namespace ApiServer {
 			catch (System.Exception e) { throw Bad("Bad body: " + e.Message); }
 		}
 
-		// Query strings (e.g. filter=name%3Ai%3AMy%20Folder%7Cparent%3An%3A0): split by hand, each part unescaped.
+		// Query strings (e.g. filter=name:i:My%20Folder|parent:n:0): split by hand, each part unescaped.
 		static Dictionary<string, string> Query(string rawUrl) {
 			var q = new Dictionary<string, string>();
 			var i = rawUrl.IndexOf('?');

@@ -241,7 +241,7 @@ namespace BribeMex {
 			for (int i = 0; i < parts.Length; i++) {
 				string part = parts[i];
 				string filter = ((!string.IsNullOrEmpty(code)) && (i == parts.Length - 1) ? "code:s:" + code : "name:i:" + part) + "|parent:n:" + (currentFolder == null ? 0 : currentFolder.id);
-				var folders = this.Request<List<Folder>>("GET", "folders?filter=" + Uri.EscapeDataString(filter), null);
+				var folders = this.Request<List<Folder>>("GET", "folders?" + new ListRequest { filter = filter }.ToQuery(), null);
 				if (folders.result.Count == 0) {
 					currentFolder = this.Request<Folder>("POST", "folders", new { name = part, code = i == parts.Length - 1 ? code : null, parent = currentFolder!=null?currentFolder.id:0 });
 				} else {

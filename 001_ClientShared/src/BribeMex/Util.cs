@@ -281,7 +281,6 @@ namespace BribeMex
                 {
                     request.Method = "POST";
                     request.ServicePoint.Expect100Continue = false;
-                    request.Timeout = timeout;
                     request.ContentType = "application/json";
 
                     using (var stream = new StreamWriter(request.GetRequestStream()))

@@ -672,9 +672,9 @@ namespace BribeMex
 
       if (t == typeof(nuint)) { WriteNumber((ulong)(nuint)obj); return; }
 
-      if (t == typeof(float)) { if (Math.Abs((float)obj) < 7.9e28) WriteNumber((decimal)(float)obj); else WriteBeyondDecimal((float)obj); return; }
+      if (t == typeof(float)) { WriteFloatingPoint((float)obj); return; }
 
-      if (t == typeof(double)) { if (Math.Abs((double)obj) < 7.9e28) WriteNumber((decimal)(double)obj); else WriteBeyondDecimal((double)obj); return; }
+      if (t == typeof(double)) { WriteFloatingPoint((double)obj); return; }
 
       if (t == typeof(decimal)) { WriteNumber((decimal)obj); return; }
 
@@ -807,12 +807,13 @@ namespace BribeMex
       WriteDelim(",");
       Append(d.ToString(CultureInfo.InvariantCulture));
     }
-    void WriteBeyondDecimal(IFormattable n) // a float or double out of decimal's range
+    void WriteFloatingPoint(IConvertible n) // a float or double: as a decimal where it fits
     {
-      var d = Convert.ToDouble(n);
+      var d = n.ToDouble(CultureInfo.InvariantCulture);
       if (double.IsNaN(d) || double.IsInfinity(d)) { WriteNull(); return; } // JSON has neither
+      if (Math.Abs(d) < 7.9e28) { WriteNumber(n.ToDecimal(CultureInfo.InvariantCulture)); return; }
       WriteDelim(",");
-      Append(n.ToString("R", CultureInfo.InvariantCulture));
+      Append(((IFormattable)n).ToString("R", CultureInfo.InvariantCulture));
     }
     public void WriteObjectStart()
     {

@@ -507,9 +507,7 @@ namespace Agent
                             {
                                 lock (Subscribers)
                                 {
-                                    if (Subscribers.ContainsKey(cid)) {
-                                        Subscribers.TryRemove(cid, out _);
-                                    }
+                                    Subscribers.TryRemove(cid, out _);
                                 }
                                 break;
                             }
